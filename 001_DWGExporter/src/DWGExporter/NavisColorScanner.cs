@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+
+namespace DWGExporter
+{
+    public static class NavisColorScanner
+    {
+        /// <summary>
+        /// Tries to find a distinct RGB triple among all properties in navisProps
+        /// whose key contains "Red", "Green", or "Blue".
+        /// </summary>
+        public static bool TryFindRGBInNavisProps(
+            Dictionary<string, Dictionary<string, string>> navisProps,
+            out float foundR,
+            out float foundG,
+            out float foundB)
+        {
+            // Default
+            foundR = foundG = foundB = 0f;
+
+            bool gotR = false, gotG = false, gotB = false;
+
+            foreach (var kvp in navisProps)
+            {
+                var dict = kvp.Value;
+
+                foreach (var pair in dict)
+                {
+                    string propName = pair.Key;   // e.g. "Interior Color [Red]"
+                    string rawVal = pair.Value; // e.g. "140" or "Red: 140"
+
+                    string propLower = propName.ToLowerInvariant();
+
+                    // Try parse R
+                    if (!gotR && propLower.Contains("red"))
+                    {
+                        if (TryParseFloat(rawVal, out float rVal))
+                        {
+                            foundR = rVal;
+                            gotR = true;
+                        }
+                    }
+                    // Try parse G
+                    else if (!gotG && propLower.Contains("green"))
+                    {
+                        if (TryParseFloat(rawVal, out float gVal))
+                        {
+                            foundG = gVal;
+                            gotG = true;
+                        }
+                    }
+                    // Try parse B
+                    else if (!gotB && propLower.Contains("blue"))
+                    {
+                        if (TryParseFloat(rawVal, out float bVal))
+                        {
+                            foundB = bVal;
+                            gotB = true;
+                        }
+                    }
+
+                    // If we’ve got all three, stop early
+                    if (gotR && gotG && gotB)
+                        return true;
+                }
+            }
+
+            // Did we find all 3?
+            return (gotR && gotG && gotB);
+        }
+
+        /// <summary>
+        /// Parses with the current culture, so a decimal comma or point depends on the user's
+        /// locale.
+        /// </summary>
+        private static bool TryParseFloat(string rawVal, out float fval)
+        {
+            fval = 0f;
+            if (string.IsNullOrWhiteSpace(rawVal))
+                return false;
+
+            // e.g. "Red: 140" → parse after colon
+            int colonIdx = rawVal.IndexOf(':');
+            // A trailing colon with nothing after it leaves the text unchanged, so the parse
+            // fails.
+            if (colonIdx >= 0 && colonIdx + 1 < rawVal.Length)
+            {
+                rawVal = rawVal.Substring(colonIdx + 1).Trim();
+            }
+
+            return float.TryParse(rawVal, out fval);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Runtime.CompilerServices;
+
+namespace IxnoRio.Properties
+{
+    internal class AssemblyInfo
+    {
+    }
+}

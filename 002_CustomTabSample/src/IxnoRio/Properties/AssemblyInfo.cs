@@ -1,0 +1,9 @@
+using System.Resources;
+using System.Runtime.CompilerServices;
+
+namespace IxnoRio.Properties
+{
+    internal class AssemblyInfo
+    {
+    }
+}
