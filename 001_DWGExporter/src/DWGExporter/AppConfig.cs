@@ -28,6 +28,7 @@ namespace DWGExporter
         public bool? LastEntitlementCheckResult { get; set; }
         public string LastEntitlementCheckMessage { get; set; } = string.Empty;
         public DateTime? LastEntitlementExpiryUtc { get; set; }
+        public string EntitlementServerUrl { get; set; } = "https://www.vendor.example/api/entitlement";
         public bool? DwgExporterExportOptionsExpanded { get; set; }
         public bool? DwgExporterSelectionSummaryExpanded { get; set; }
         public bool? DwgExporterSelectedItemsExpanded { get; set; }

@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace Tests
+{
+    /// <summary>
+    /// Gives the tests their own local data folder (config.json, logs) before any add-in code runs.
+    /// </summary>
+    internal static class TestSupport
+    {
+        public static readonly string DataRoot = Path.Combine(Path.GetTempPath(), "addin-tests-" + Guid.NewGuid().ToString("N"));
+
+        public static string BinDir => Path.GetDirectoryName(typeof(TestSupport).Assembly.Location)!;
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Initialize()
+        {
+            Directory.CreateDirectory(DataRoot);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataRoot);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Starts the licence server stand-in (stubs/LicenseServer) on a free port of this machine.
+        /// </summary>
+        public static Process StartLicenseServer(out string url)
+        {
+            int port = FreePort();
+            url = $"http://127.0.0.1:{port}/api/entitlement";
+            var process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(BinDir, "LicenseServer.exe")}\" {port}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            })!;
+            process.StandardOutput.ReadLine();
+            return process;
+        }
+    }
+}
