@@ -97,7 +97,7 @@ namespace DWGExporter
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             using var logger = new IfcExporterLog();
             logger.Info($"Export start. Output='{ifcPath}'");
-            logger.Info($"Navisworks version='{global::Autodesk.Navisworks.Api.Application.Version}'");
+            logger.Info($"Navisworks version='{(global::Autodesk.Navisworks.Api.Application.Version)}'");
             logger.Info($"Selected roots={selections.Count}");
             logger.Info("Selected item names: " + string.Join(" | ", selections.Select(s => s.DisplayName)));
             foreach (var selection in selections)
@@ -301,7 +301,7 @@ namespace DWGExporter
                     {
                         var faceSet = IFCTriangulationBuilder.BuildIfcTriangulatedFaceSet(
                             model,
-                            ConvertMeshMillimetersToModelUnits(fragment.Mesh, exportLengthScale));
+                            ConvertMeshMillimetersToModelUnits(fragment.Mesh, exportLengthScale), logger.Info);
 
                         if (_settings.ExportColors || _settings.ExportTransparency)
                         {

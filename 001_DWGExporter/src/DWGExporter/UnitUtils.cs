@@ -131,7 +131,7 @@ namespace DWGExporter
                     return "Inches";
                 case Autodesk.Navisworks.Api.Units.Mils:
                     return "Mils";
-                case Autodesk.Navisworks.Api.Units.MicroInches:
+                case Autodesk.Navisworks.Api.Units.Microinches:
                     return "MicroInches";
                 default:
                     return units.ToString();
@@ -205,7 +205,7 @@ namespace DWGExporter
                 case Autodesk.Navisworks.Api.Units.Mils:
                     // A mil is one thousandth of an inch, giving 0.0254 mm per mil.
                     return 0.0254 * 0.001 * 1000.0;
-                case Autodesk.Navisworks.Api.Units.MicroInches:
+                case Autodesk.Navisworks.Api.Units.Microinches:
                     return 0.0254 * 0.000001 * 1000.0;
                 // An unknown unit is treated as millimetres, so values pass through unscaled.
                 default:
