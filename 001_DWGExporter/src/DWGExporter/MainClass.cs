@@ -56,6 +56,10 @@ namespace DWGExporter
      Icon = "Images/AppIcon_IFCExportx32.png",
      LargeIcon = "Images/AppIcon_IFCExportx32.png",
      ToolTip = "Launch IFC Exporter")]
+    [Command("ID_C8_IfcExporterSettings",
+     Icon = "Images/AppIcon_IFCSettingsx32.png",
+     LargeIcon = "Images/AppIcon_IFCSettingsx32.png",
+     ToolTip = "IFC Exporter settings")]
     public class MainClass : CommandHandlerPlugin
     {
         static readonly string[] SectionExporterTypeNames =
@@ -139,6 +143,10 @@ namespace DWGExporter
 
                 case "ID_C8_IfcExporter":
                     new IfcExporterCommand().Execute();
+                    break;
+
+                case "ID_C8_IfcExporterSettings":
+                    new IfcExporterSettingsCommand().Execute();
                     break;
             }
 
