@@ -59,7 +59,7 @@ public class NavisToIFCExporter
                 // side never share a store.
                 _databasePath = Path.Combine(tempDir, $"SelectionExport_{Guid.NewGuid():N}.xbim");
 
-                var credentials = new XbimEditorCredentials
+                var credentials = new Xbim.IO.XbimEditorCredentials
                 {
                     ApplicationDevelopersName = "YourName",
                     ApplicationFullName = "IFC Exporter",
