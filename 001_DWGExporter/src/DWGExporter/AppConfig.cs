@@ -32,6 +32,7 @@ namespace DWGExporter
         public bool? DwgExporterExportOptionsExpanded { get; set; }
         public bool? DwgExporterSelectionSummaryExpanded { get; set; }
         public bool? DwgExporterSelectedItemsExpanded { get; set; }
+        public string AutoCadInstallFolder { get; set; } = @"C:\Program Files\Autodesk\AutoCAD 2025";
     }
 
     public static class AppConfigManager

@@ -17,7 +17,6 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.ComApi;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using Microsoft.Win32;
-using DorlaVia.Revit2NavisworksFederateModel.Links;
 
 namespace DWGExporter
 {

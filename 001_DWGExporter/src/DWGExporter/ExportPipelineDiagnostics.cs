@@ -56,7 +56,7 @@ namespace DWGExporter
             }
         }
 
-        public static void LogCounters(string sessionId, string stage, IEnumerable<KeyValuePair<string, object>> counters)
+        public static void LogCounters(string sessionId, string stage, params KeyValuePair<string, object>[] counters)
         {
             if (counters == null)
             {

@@ -3,7 +3,6 @@ using Autodesk.Navisworks.Api.Interop.ComApi;
 using DWGExporter;
 using g4;
 using Newtonsoft.Json;
-using netDxf;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
