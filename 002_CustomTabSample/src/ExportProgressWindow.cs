@@ -60,6 +60,42 @@ namespace CustomTabSample
             MainProgressBar.Value = Math.Max(0, Math.Min(current, total));
         }
 
+        /// <summary>
+        /// Shows that the export was cancelled: the bar stops and Cancel is disabled, so the window
+        /// only reports the end state until it is closed. Safe to call from any thread.
+        /// </summary>
+        public void MarkCancelled(string message)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(() => MarkCancelled(message));
+                return;
+            }
+
+            StageTitleText.Text = "Export canceled";
+            DetailText.Text = message ?? "";
+            MainProgressBar.IsIndeterminate = false;
+            CancelButton.IsEnabled = false;
+        }
+
+        /// <summary>
+        /// Shows that the export failed, in the same way as <see cref="MarkCancelled"/>. Safe to
+        /// call from any thread.
+        /// </summary>
+        public void MarkFailed(string message)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(() => MarkFailed(message));
+                return;
+            }
+
+            StageTitleText.Text = "Export failed";
+            DetailText.Text = message ?? "";
+            MainProgressBar.IsIndeterminate = false;
+            CancelButton.IsEnabled = false;
+        }
+
         public void CloseWhenFinished()
         {
             if (WindowState == WindowState.Minimized)

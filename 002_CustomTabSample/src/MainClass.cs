@@ -22,6 +22,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CMN = Xbim.Common;
+using MeshEditor = DWGExporter.MeshEditor;
 
 namespace CustomTabSample
 {
