@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
+using Autodesk.Navisworks.Api;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -32,6 +34,21 @@ namespace Tests
         {
             Directory.CreateDirectory(DataRoot);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataRoot);
+        }
+
+        /// <summary>
+        /// Opens tests/scenes/&lt;name&gt; in the Navisworks stand-in as the active document.
+        /// </summary>
+        public static Document OpenScene(string name)
+        {
+            return StandInHost.OpenScene(Path.Combine(BinDir, "scenes", name));
+        }
+
+        public static ModelItem Item(string displayName)
+        {
+            return Application.ActiveDocument.Models
+                .SelectMany(model => model.RootItem.DescendantsAndSelf)
+                .First(item => item.DisplayName == displayName);
         }
 
         public static int FreePort()

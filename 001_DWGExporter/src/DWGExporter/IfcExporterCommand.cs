@@ -10,7 +10,9 @@ namespace DWGExporter
 {
     internal sealed class IfcExporterCommand
     {
-        private static IfcExporterWindow _window;
+        // Holds the IfcExporterWindow; typed dynamic so that MainClass.ExecuteCommand, which
+        // names this class, still compiles to code where WPF is absent (under Mono).
+        private static dynamic _window;
         private const string UpgradeMessage =
             "IFC Exporter is part of the F1 license. Please contact DaldeLin if you need this feature enabled.";
 

@@ -82,7 +82,11 @@ namespace DWGExporter
         private static readonly TimeSpan DuplicateCommandSuppressionWindow = TimeSpan.FromSeconds(2);
         private const string SectionExporterUpgradeMessage = "Selection Export is not included in your current plan. Please contact DaldeLin to upgrade your plan and enable this feature.";
 
-        private ExportDwgWindow? _exportWindow;
+        /// <summary>
+        /// Holds the ExportDwgWindow. It is typed dynamic so that MainClass itself loads where WPF
+        /// is absent (under Mono); only RunExportDwg creates the window.
+        /// </summary>
+        private dynamic? _exportWindow;
 
         /// <summary>
         /// The factor is read on every access, so the unit setting in force at call time is used.
