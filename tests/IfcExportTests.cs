@@ -56,6 +56,7 @@ namespace Tests
             Assert.Equal("Basic Wall", properties["DaldeLin Properties"]["Item Type"]);
             Assert.Equal("2", properties["DaldeLin Properties"]["Dimensions Layers"]);
             Assert.Equal("Plant.nwc/Level 1/Wall 1", properties["TELMEREN Context"]["Navisworks Item Path"]);
+            Assert.All(model.Instances.OfType<IfcRoot>(), root => Assert.Matches("^[0-3][0-9A-Za-z_$]{21}$", root.GlobalId.ToString()));
         }
 
         [Fact]

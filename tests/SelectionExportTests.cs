@@ -66,6 +66,7 @@ namespace Tests
             Assert.Equal("MILLIMETRE", model.Instances.OfType<IfcProject>().Single().UnitsInContext.LengthUnitName);
             var elements = model.Instances.OfType<IfcBuildingElementProxy>().ToDictionary(element => element.Name.ToString());
             Assert.Equal(new[] { "Column 1", "Slab 1", "Wall 1" }, elements.Keys.OrderBy(name => name));
+            Assert.All(model.Instances.OfType<IfcRoot>(), root => Assert.Matches("^[0-3][0-9A-Za-z_$]{21}$", root.GlobalId.ToString()));
 
             var column = Triangles(elements["Column 1"]);
             Assert.Equal(12, column.Count);

@@ -36,7 +36,7 @@ namespace CustomTabSample
             // 1) Vytvoríme IfcPropertySet
             var psetDef = model.Instances.New<IfcPropertySet>();
             // The id is a 32-character hex GUID string, not the 22-character compressed form.
-            psetDef.GlobalId = Guid.NewGuid().ToString("N");
+            psetDef.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
             psetDef.Name = new IfcLabel(CombinedPropertySetName);
 
             foreach (var kvp in flattenedProps)
@@ -74,7 +74,7 @@ namespace CustomTabSample
 
             // 2) IfcRelDefinesByProperties
             var rel = model.Instances.New<IfcRelDefinesByProperties>();
-            rel.GlobalId = Guid.NewGuid().ToString("N");
+            rel.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
             rel.RelatingPropertyDefinition = psetDef;
             rel.RelatedObjects.Add(targetObject);
         }

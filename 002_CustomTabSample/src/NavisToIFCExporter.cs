@@ -76,7 +76,7 @@ public class NavisToIFCExporter
                 _transaction = _model.BeginTransaction("Create IFC");
 
                 _project = _model.Instances.New<IfcProject>();
-                _project.GlobalId = Guid.NewGuid().ToString("N");
+                _project.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                 _project.Name = Path.GetFileName(_ifcPath);
                 // Initialize sets up the project units and any default representation context that
                 // line 74 picks up.
@@ -107,11 +107,11 @@ public class NavisToIFCExporter
                     : _project;
 
                 var element = _model.Instances.New<IfcBuildingElementProxy>();
-                element.GlobalId = Guid.NewGuid().ToString("N");
+                element.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                 element.Name = itemName;
 
                 var relationship = _model.Instances.New<IfcRelAggregates>();
-                relationship.GlobalId = Guid.NewGuid().ToString("N");
+                relationship.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                 relationship.RelatingObject = parentDefinition;
                 relationship.RelatedObjects.Add(element);
 
@@ -212,12 +212,12 @@ public class NavisToIFCExporter
                     if (!_hierarchyMap.ContainsKey(nodeKey))
                     {
                         var zone = _model.Instances.New<Xbim.Ifc4.ProductExtension.IfcSpatialZone>();
-                        zone.GlobalId = Guid.NewGuid().ToString("N");
+                        zone.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                         zone.Name = parts[index];
                         zone.PredefinedType = Xbim.Ifc4.Interfaces.IfcSpatialZoneTypeEnum.USERDEFINED;
 
                         var relationship = _model.Instances.New<IfcRelAggregates>();
-                        relationship.GlobalId = Guid.NewGuid().ToString("N");
+                        relationship.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                         // The parent is always present here, because earlier iterations, or the
                         // root entry, added it.
                         relationship.RelatingObject = _hierarchyMap[parentKey];

@@ -264,8 +264,8 @@ namespace Xbim.Ifc4.MeasureResource
 namespace Xbim.Ifc4.UtilityResource
 {
     /// <summary>
-    /// IFC4 IfcGloballyUniqueId. The text is kept exactly as assigned (the add-ins assign 32 hex
-    /// digits), so it reads back and compares as the same string.
+    /// IFC4 IfcGloballyUniqueId. The text is kept exactly as assigned, so it reads back and
+    /// compares as the same string.
     /// </summary>
     public readonly struct IfcGloballyUniqueId : IStepValue
     {
@@ -278,6 +278,27 @@ namespace Xbim.Ifc4.UtilityResource
         }
 
         object IStepValue.Value => _value;
+
+        /// <summary>
+        /// The 22-character IFC form of a GUID: its 16 bytes as one 128-bit number, written in
+        /// base 64 with the alphabet "0-9A-Za-z_$", first the top 2 bits, then 21 groups of 6.
+        /// </summary>
+        public static string ConvertToBase64(Guid guid)
+        {
+            const string alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
+            var hex = guid.ToString("N");
+            var high = ulong.Parse(hex.Substring(0, 16), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            var low = ulong.Parse(hex.Substring(16), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            var chars = new char[22];
+            for (var i = 21; i >= 0; i--)
+            {
+                chars[i] = alphabet[(int)(low & 63)];
+                low = (low >> 6) | (high << 58);
+                high >>= 6;
+            }
+
+            return new string(chars);
+        }
 
         /// <summary>Wraps a string.</summary>
         public static implicit operator IfcGloballyUniqueId(string value) => new IfcGloballyUniqueId(value);

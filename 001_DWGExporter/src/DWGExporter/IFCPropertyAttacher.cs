@@ -149,7 +149,7 @@ namespace DWGExporter
             var psetName = "DaldeLin Properties";
 
             var rawPset = model.Instances.New<Xbim.Ifc4.Kernel.IfcPropertySet>();
-            rawPset.GlobalId = Guid.NewGuid().ToString("N");
+            rawPset.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
             rawPset.Name = new Xbim.Ifc4.MeasureResource.IfcLabel(psetName);
 
             var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -192,7 +192,7 @@ namespace DWGExporter
             if (rawPset.HasProperties.Count > 0)
             {
                 var rel = model.Instances.New<Xbim.Ifc4.Kernel.IfcRelDefinesByProperties>();
-                rel.GlobalId = Guid.NewGuid().ToString("N");
+                rel.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                 rel.RelatingPropertyDefinition = rawPset;
                 rel.RelatedObjects.Add(targetObject);
             }

@@ -2454,15 +2454,16 @@ namespace DWGExporter
         }
 
         /// <summary>
-        /// The same text always gives the same id. The 16 MD5 bytes become a GUID printed as 32 hex
-        /// digits. Exporting the same selection to the same keys therefore reproduces the ids.
+        /// The same text always gives the same id. The 16 MD5 bytes become a GUID written in the
+        /// 22-character IFC form. Exporting the same selection to the same keys therefore
+        /// reproduces the ids.
         /// </summary>
         private static string CreateStableGlobalId(string value)
         {
             var bytes = Encoding.UTF8.GetBytes(value ?? string.Empty);
             using var md5 = MD5.Create();
             var hash = md5.ComputeHash(bytes);
-            return new Guid(hash).ToString("N");
+            return IfcGloballyUniqueId.ConvertToBase64(new Guid(hash));
         }
 
         /// <summary>

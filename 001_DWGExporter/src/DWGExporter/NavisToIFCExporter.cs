@@ -90,7 +90,7 @@ namespace DWGExporter
             using (Xbim.Common.ITransaction tx = IFCStore.BeginTransaction("Create IFC"))
             {
                 Xbim.Ifc4.Kernel.IfcProject ifcProject = IFCStore.Instances.New<Xbim.Ifc4.Kernel.IfcProject>();
-                ifcProject.GlobalId = Guid.NewGuid().ToString("N");
+                ifcProject.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                 ifcProject.Name = Path.GetFileName(ifcPath);
                 ifcProject.Initialize(ProjectUnits.SIUnitsUK);
 
@@ -119,12 +119,12 @@ namespace DWGExporter
                         if (!zoneCache.ContainsKey(accumulated))
                         {
                             var zone = IFCStore.Instances.New<Xbim.Ifc4.ProductExtension.IfcSpatialZone>();
-                            zone.GlobalId = Guid.NewGuid().ToString("N");
+                            zone.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                             zone.Name = pathParts[i];
                             zone.PredefinedType = Xbim.Ifc4.Interfaces.IfcSpatialZoneTypeEnum.USERDEFINED;
 
                             var rel = IFCStore.Instances.New<Xbim.Ifc4.Kernel.IfcRelAggregates>();
-                            rel.GlobalId = Guid.NewGuid().ToString("N");
+                            rel.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                             rel.RelatingObject = parent;
                             rel.RelatedObjects.Add(zone);
 
@@ -175,14 +175,14 @@ namespace DWGExporter
                     Xbim.Ifc4.ProductExtension.IfcSpatialZone mtZone =
                         IFCStore.Instances.New<Xbim.Ifc4.ProductExtension.IfcSpatialZone>();
 
-                    mtZone.GlobalId = Guid.NewGuid().ToString("N");
+                    mtZone.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                     mtZone.Name = meshName;
                     mtZone.PredefinedType = Xbim.Ifc4.Interfaces.IfcSpatialZoneTypeEnum.USERDEFINED;
 
                     Xbim.Ifc4.Kernel.IfcRelAggregates parentRel =
                         IFCStore.Instances.New<Xbim.Ifc4.Kernel.IfcRelAggregates>();
 
-                    parentRel.GlobalId = Guid.NewGuid().ToString("N");
+                    parentRel.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                     parentRel.RelatingObject = parentZone;
                     parentRel.RelatedObjects.Add(mtZone);
 
@@ -258,7 +258,7 @@ namespace DWGExporter
                         Xbim.Ifc4.Kernel.IfcPropertySet pset =
                             IFCStore.Instances.New<Xbim.Ifc4.Kernel.IfcPropertySet>();
 
-                        pset.GlobalId = Guid.NewGuid().ToString("N");
+                        pset.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                         pset.Name = IFCPropertyAttacher.BuildSourcePropertySetName("DaldeLin");
 
                         // Names are made unique per property set, case-insensitively, by appending
@@ -301,7 +301,7 @@ namespace DWGExporter
                             Xbim.Ifc4.Kernel.IfcRelDefinesByProperties rel =
                                 IFCStore.Instances.New<Xbim.Ifc4.Kernel.IfcRelDefinesByProperties>();
 
-                            rel.GlobalId = Guid.NewGuid().ToString("N");
+                            rel.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                             rel.RelatingPropertyDefinition = pset;
                             rel.RelatedObjects.Add(mtZone);
                         }
