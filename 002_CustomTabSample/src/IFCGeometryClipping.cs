@@ -92,8 +92,7 @@ namespace CustomTabSample
 
             // 1) posunúť mesh do center box
             var center = 0.5 * (boxMin + boxMax);
-            // extents is logged only; the clip planes below use the size of the rotated mesh, not
-            // of the box.
+            // extents is the box size in its own rotated frame; the clip planes below span it.
             var extents = new Vector3d(
                 Math.Abs(boxMax.x - boxMin.x),
                 Math.Abs(boxMax.y - boxMin.y),
@@ -105,28 +104,23 @@ namespace CustomTabSample
             var shiftInfo = GetBoundingBox(clipped);
             logger?.Invoke($"      after shift(-center): TriCount={clipped.TriangleCount}, BBox=({shiftInfo.Min}..{shiftInfo.Max})");
 
-            // 2) rotácia EulerXYZ -> sprava -R
-            RotateMeshEuler_Debug(clipped, -rxDeg, -ryDeg, -rzDeg, logger, "(-Euler)");
+            // 2) rotácia EulerXYZ -> sprava -R, v opačnom poradí Z, Y, X
+            RotateMeshEuler_Debug(clipped, 0, 0, -rzDeg, logger, "(-Euler Z)");
+            RotateMeshEuler_Debug(clipped, 0, -ryDeg, 0, logger, "(-Euler Y)");
+            RotateMeshEuler_Debug(clipped, -rxDeg, 0, 0, logger, "(-Euler X)");
             var rotInfo = GetBoundingBox(clipped);
             logger?.Invoke($"      after rotate(-Euler): TriCount={clipped.TriangleCount}, BBox=({rotInfo.Min}..{rotInfo.Max})");
 
             // 3) lokálny min
-            var localBox = GetBoundingBox(clipped);
-            // Moving the rotated mesh so its own minimum lands on the origin; for a box minimum of
-            // (-2,-1,0) the offset is (2,1,0).
-            var localMin = -localBox.Min;
+            // The box is now centred on the origin; moving it by half its size puts its minimum on
+            // the origin, so extents (4,2,0) give the offset (2,1,0).
+            var localMin = 0.5 * extents;
             MeshTransforms.PerVertexTransform(clipped, v => v + localMin);
 
             var localBoxInfo = GetBoundingBox(clipped);
             logger?.Invoke($"      after shift(-localMin): TriCount={clipped.TriangleCount}, BBox=({localBoxInfo.Min}..{localBoxInfo.Max})");
 
-            // localSize comes from the mesh bounds after rotation, so the planes span the mesh
-            // extent, not boxMin..boxMax.
-            var localSize = new Vector3d(
-                Math.Abs(localBox.Max.x - localBox.Min.x),
-                Math.Abs(localBox.Max.y - localBox.Min.y),
-                Math.Abs(localBox.Max.z - localBox.Min.z)
-            );
+            var localSize = extents;
             logger?.Invoke($"      localSize=({localSize.x:F3},{localSize.y:F3},{localSize.z:F3})");
 
             // 6 rovín => 0..localSize.x, 0..localSize.y, 0..localSize.z
@@ -157,7 +151,7 @@ namespace CustomTabSample
             var afterLocal = GetBoundingBox(clipped);
             logger?.Invoke($"      after local 6-plane => TriCount={clipped.TriangleCount}, BBox=({afterLocal.Min}..{afterLocal.Max})");
 
-            // 4) posunie sa do pôvodného localBox.Min
+            // 4) posunie sa späť o localMin
             MeshTransforms.PerVertexTransform(clipped, v => v - localMin);
             var shiftBack = GetBoundingBox(clipped);
             logger?.Invoke($"      after shiftBack(+offset): TriCount={clipped.TriangleCount}, BBox=({shiftBack.Min}..{shiftBack.Max})");

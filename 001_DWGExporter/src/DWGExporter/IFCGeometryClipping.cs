@@ -105,20 +105,22 @@ namespace DWGExporter
                 logger?.Invoke($"      after shift(-center): TriCount={currentMesh.TriangleCount}, BBox=({bbShift.Min}..{bbShift.Max})");
             }
 
-            // 3) Obracamy w lokalnej przestrzeni, "anulując" rotacje (z minusem)
-            //    naprzód => RotateEulerX(-rx), RotateEulerY(-ry), RotateEulerZ(-rz).
-            RotateMeshEuler_Debug(currentMesh, -rxDeg, -ryDeg, -rzDeg, logger, label: "(-Euler)");
+            // 3) Obracamy w lokalnej przestrzeni, "anulując" rotacje (z minusem) w odwrotnej
+            //    kolejności => RotateEulerZ(-rz), RotateEulerY(-ry), RotateEulerX(-rx).
+            RotateMeshEuler_Debug(currentMesh, 0, 0, -rzDeg, logger, label: "(-Euler Z)");
+            RotateMeshEuler_Debug(currentMesh, 0, -ryDeg, 0, logger, label: "(-Euler Y)");
+            RotateMeshEuler_Debug(currentMesh, -rxDeg, 0, 0, logger, label: "(-Euler X)");
             {
                 var bbRot = GetBoundingBox(currentMesh);
                 logger?.Invoke($"      after rotate(-Euler): TriCount={currentMesh.TriangleCount}, BBox=({bbRot.Min}..{bbRot.Max})");
             }
 
-            // 4) Przesuwamy mesh tak, aby jego bounding box zaczynał się od 0.
+            // 4) Przesuwamy mesh tak, aby box zaczynał się od 0.
 
-            var bbForShift = GetBoundingBox(currentMesh);
-            // localMin comes from the rotated mesh's own bounds. After the shift, that minimum
-            // sits at the origin. For example, min (-2,-1,0) gives offset (2,1,0).
-            Vector3d localMin = bbForShift.Min;
+            // The box is now centred on the origin, so its minimum is half its size below it.
+            // After the shift, that minimum sits at the origin. For example, size (4,2,0) gives
+            // offset (2,1,0).
+            Vector3d localMin = -0.5 * size;
             Vector3d offset = -localMin;  // shift, by zacząć od 0
 
             MeshTransforms.PerVertexTransform(currentMesh, (v) => v + offset);
@@ -129,18 +131,14 @@ namespace DWGExporter
             }
 
             // 5) Cięcie w kordynatach lokalnych do [0..localSize] w każdej osi,
-            //    gdzie localSize to rozmiar bounding boxa po rotacji.
+            //    gdzie localSize to rozmiar boksa.
 
-            Vector3d localSize = new Vector3d(
-                Math.Abs(bbForShift.Max.x - localMin.x),
-                Math.Abs(bbForShift.Max.y - localMin.y),
-                Math.Abs(bbForShift.Max.z - localMin.z)
-            );
+            Vector3d localSize = size;
 
             logger?.Invoke($"      localSize=({localSize.x:F3},{localSize.y:F3},{localSize.z:F3})");
 
-            // These are the faces of [0..localSize], which all come from the same bbForShift. Like
-            // the axis-aligned planes, each one keeps dot(P, normal) <= dist.
+            // These are the faces of [0..localSize]. Like the axis-aligned planes, each one keeps
+            // dot(P, normal) <= dist.
             var localPlaneDefs = new[]
             {
                 (normal: new Vector3d(-1,0,0), dist: 0.0),  // x >= 0
