@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -90,6 +91,22 @@ namespace Tests
 
             Assert.Equal("No geometry-bearing items were found in the current selection.", failure.Message);
             Assert.False(File.Exists(ifc));
+        }
+
+        [Fact]
+        public void ReplacingAnItemOfAnItemSetReportsTheOldAndTheNewItem()
+        {
+            foreach (IList<int> set in new IList<int>[] { new DWGExporter.IfcItemSet<int> { 1, 2 }, new CustomTabSample.IfcItemSet<int> { 1, 2 } })
+            {
+                NotifyCollectionChangedEventArgs? change = null;
+                ((INotifyCollectionChanged)set).CollectionChanged += (_, e) => change = e;
+
+                set[1] = 5;
+
+                Assert.Equal(new[] { 1, 5 }, set);
+                Assert.Equal(NotifyCollectionChangedAction.Replace, change!.Action);
+                Assert.Equal(new object[] { 5, 2, 1 }, new[] { change.NewItems[0], change.OldItems[0], change.NewStartingIndex });
+            }
         }
 
         /// <summary>

@@ -29,9 +29,9 @@ namespace CustomTabSample
             get => this._items[index];
             set
             {
+                var oldItem = this._items[index];
                 this._items[index] = value;
-                // Setting an item raises Replace with only the new value, not the old one.
-                this.RaiseCollectionChanged(NotifyCollectionChangedAction.Replace, value, index);
+                this.CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, value, oldItem, index));
                 this.RaisePropertyChanged("Item[]");
             }
         }

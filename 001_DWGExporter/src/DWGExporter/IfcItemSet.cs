@@ -40,8 +40,9 @@ namespace DWGExporter
             get => _items[index];
             set
             {
+                T oldItem = _items[index];
                 _items[index] = value;
-                RaiseCollectionChanged(NotifyCollectionChangedAction.Replace, value, index);
+                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, value, oldItem, index));
                 RaisePropertyChanged("Item[]");
             }
         }
