@@ -51,8 +51,9 @@ public class NavisToIFCExporter
                 _ifcPath = ifcPath ?? throw new ArgumentNullException(nameof(ifcPath));
                 _options = options ?? throw new ArgumentNullException(nameof(options));
                 // This creates the output folder up front so that the later SaveAs does not fail
-                // on a missing directory.
-                Directory.CreateDirectory(Path.GetDirectoryName(_ifcPath) ?? string.Empty);
+                // on a missing directory. The full path gives a bare file name its working-directory
+                // folder, not an empty one.
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_ifcPath)));
 
                 string tempDir = LocalDataPaths.GetWorkingDirectory("IfcDatabase");
                 // The GUID gives each session its own database file, so sessions running side by

@@ -55,8 +55,8 @@ namespace DWGExporter
             if (submeshes == null || submeshes.Count == 0)
                 return;
 
-            // With a bare file name GetDirectoryName returns an empty string.
-            Directory.CreateDirectory(Path.GetDirectoryName(ifcPath) ?? string.Empty);
+            // The full path gives a bare file name its working-directory folder, not an empty one.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ifcPath)));
             XbimInitializer.EnsureInitialized();
 
             var credentials = new Xbim.IO.XbimEditorCredentials
@@ -149,8 +149,7 @@ namespace DWGExporter
                         .ToArray();
 
 
-                    // Last throws when the path yields no segments.
-                    string meshName = pathParts.Last();
+                    string meshName = pathParts.LastOrDefault() ?? "Item";
 
                     if (s.Mesh.TriangleCount == 0)
                         continue;
@@ -165,11 +164,11 @@ namespace DWGExporter
                     if (working.TriangleCount == 0)
                         continue;
 
-                    // A single-segment path looks up the "" key, which the first loop never adds,
-                    // so that lookup throws.
+                    // A path of at most one segment has no parent zone, so the mesh hangs under
+                    // the project.
                     string parentFullPath = pathParts.Length>1 ? string.Join("/", pathParts.Take(pathParts.Length - 1)) : "";
 
-                    var parentZone = zoneCache[parentFullPath];
+                    Xbim.Ifc4.Kernel.IfcObjectDefinition parentZone = pathParts.Length > 1 ? zoneCache[parentFullPath] : ifcProject;
 
 
                     Xbim.Ifc4.ProductExtension.IfcSpatialZone mtZone =
@@ -294,9 +293,11 @@ namespace DWGExporter
                             }
                         }
 
-                        // An empty set is never related to the zone, so it stays orphaned in the
-                        // file.
-                        if (pset.HasProperties.Count > 0)
+                        // An empty set is never related to the zone, so it is removed from the
+                        // model.
+                        if (pset.HasProperties.Count == 0)
+                            IFCStore.Delete(pset);
+                        else
                         {
                             Xbim.Ifc4.Kernel.IfcRelDefinesByProperties rel =
                                 IFCStore.Instances.New<Xbim.Ifc4.Kernel.IfcRelDefinesByProperties>();
