@@ -27,6 +27,7 @@ namespace DWGExporter
         private readonly string _selectionSessionId;
         private int _selectionChangeVersion;
         private bool _isSelectionProcessing;
+        private int _activeSelectionPasses;
         private bool _isExportProcessing;
         private bool _deferredCloseRequested;
         private bool _isPumpingMessages;
@@ -388,11 +389,12 @@ namespace DWGExporter
                 return;
             }
 
-            // Each selection change takes a new version number. Every await point below compares
-            // against it and abandons the run if a newer change or the window closing has bumped
-            // the counter. Without this, overlapping async runs would interleave and add stale
-            // items.
+            // Each selection change takes a new version number. Until the live selection is
+            // cleared, every await point compares against it and abandons the run if a newer
+            // change or the window closing has bumped the counter, so a replaced selection adds no
+            // stale items. Once cleared, newer picks are additions, so only closing stops the run.
             var changeVersion = Interlocked.Increment(ref _selectionChangeVersion);
+            _activeSelectionPasses++;
             _isSelectionProcessing = true;
             RefreshList();
             var progressDialog = ShowSelectionProgressDialog($"Reading selection... {roots.Count} item(s) selected");
@@ -415,8 +417,8 @@ namespace DWGExporter
                 liveSelection.Clear();
                 _selectionStats.RawSelectedRoots += roots.Count;
 
-                var expansion = await ExpandSelectionCandidatesAsync(rootContexts, changeVersion, progressDialog);
-                if (changeVersion != _selectionChangeVersion)
+                var expansion = await ExpandSelectionCandidatesAsync(rootContexts, progressDialog);
+                if (_isWindowClosed)
                 {
                     return;
                 }
@@ -455,7 +457,7 @@ namespace DWGExporter
                     true);
                 foreach (var candidate in expansion.Candidates)
                 {
-                    if (changeVersion != _selectionChangeVersion)
+                    if (_isWindowClosed)
                     {
                         return;
                     }
@@ -499,13 +501,13 @@ namespace DWGExporter
             }
             finally
             {
-                // Runs even when the pass exits early because of a newer version. It re-enables
-                // Export, resets the idle text unless an export started meanwhile, and honours a
-                // deferred close.
-                _isSelectionProcessing = false;
+                // Runs even when the pass exits early because of a newer version. Once no other
+                // pass is still running it re-enables Export and resets the idle text unless an
+                // export started meanwhile, and it honours a deferred close.
+                _isSelectionProcessing = --_activeSelectionPasses > 0;
                 RefreshList();
                 progressDialog?.Close();
-                if (!_isExportProcessing)
+                if (!IsBusy)
                 {
                     SetEmbeddedProgress(
                         "Ready to export.",
@@ -567,7 +569,6 @@ namespace DWGExporter
 
         private async Task<SelectionExpansionResult> ExpandSelectionCandidatesAsync(
             IReadOnlyCollection<RootSelectionContext> rootContexts,
-            int changeVersion,
             LoadingWindowHandle progressDialog)
         {
             var result = new SelectionExpansionResult();
@@ -589,7 +590,7 @@ namespace DWGExporter
                 var descendantTotal = Math.Max(descendants.Count, 1);
                 for (var descendantIndex = 0; descendantIndex < descendants.Count; descendantIndex++)
                 {
-                    if (changeVersion != _selectionChangeVersion)
+                    if (_isWindowClosed)
                     {
                         return result;
                     }
