@@ -98,16 +98,16 @@ namespace CustomTabSample
 
         public void CloseWhenFinished()
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(() => CloseWhenFinished());
+                return;
+            }
+
             if (WindowState == WindowState.Minimized)
                 WindowState = WindowState.Normal;
 
             Activate();
-
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.Invoke(() => { Close(); });
-                return;
-            }
 
             Close();
         }
