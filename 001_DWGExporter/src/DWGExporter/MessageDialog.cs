@@ -205,11 +205,11 @@ namespace DWGExporter
                 TextWrapping = TextWrapping.Wrap
             };
 
-            // new Uri throws on text that is not an absolute URI; callers pass only paths that
-            // IsPath has already found on disk.
+            // Callers pass only paths that IsPath has already found on disk. They may be relative,
+            // so the full path is used because new Uri throws on text that is not absolute.
             var hyperlink = new Hyperlink(new Run(path))
             {
-                NavigateUri = new Uri(path)
+                NavigateUri = new Uri(Path.GetFullPath(path))
             };
             hyperlink.Foreground = (Brush)FindResource("TextPrimary");
             hyperlink.TextDecorations = null;
@@ -230,9 +230,9 @@ namespace DWGExporter
             if (separatorIndex <= 0 || separatorIndex >= line.Length - 1)
                 return false;
 
-            // Lines holding a URL are left whole, since their scheme colon would split them
-            // wrongly. A Windows path such as "C:\out" still splits at its drive colon.
-            if (line.Contains("://"))
+            // Lines holding a URL or starting with a drive such as "C:\out" are left whole, since
+            // their scheme or drive colon would split them wrongly.
+            if (line.Contains("://") || (separatorIndex == 1 && (line[2] == '\\' || line[2] == '/')))
                 return false;
 
             label = line.Substring(0, separatorIndex).Trim();
