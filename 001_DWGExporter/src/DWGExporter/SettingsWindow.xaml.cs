@@ -96,8 +96,12 @@ namespace DWGExporter
         private void OnClosed(object sender, EventArgs e)
         {
             // Saves on every close path (OK, X or otherwise), even though the config itself is
-            // saved only by OK.
+            // saved only by OK. Any other close reloads the saved config, dropping unsaved edits.
             SaveAllExpanderStates();
+            if (this.DialogResult != true)
+            {
+                this.viewModel.Load();
+            }
         }
 
         private void enableDefaultPathCheckBox_Checked(object sender, System.Windows.RoutedEventArgs e)
