@@ -1801,14 +1801,14 @@ namespace DWGExporter
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            // Message 0x0087 is WM_GETDLGCODE; returning 0x8B (DLGC_WANTARROWS | DLGC_WANTTAB |
-            // DLGC_WANTCHARS | DLGC_WANTALLKEYS) asks the host to pass every key to this window
-            // while one of the two path boxes has focus. Without it the hosting application can
-            // take the keystrokes before WPF sees them.
+            // Message 0x0087 is WM_GETDLGCODE; returning 0x8F (DLGC_WANTARROWS | DLGC_WANTTAB |
+            // DLGC_WANTALLKEYS | DLGC_HASSETSEL | DLGC_WANTCHARS) asks the host to pass every key
+            // to this window while one of the two path boxes has focus. Without it the hosting
+            // application can take the keystrokes before WPF sees them.
             if (msg == 0x0087 && TryGetFocusedEditableTextBox(out _))
             {
                 handled = true;
-                return new IntPtr(0x8B);
+                return new IntPtr(0x8F);
             }
 
             return IntPtr.Zero;

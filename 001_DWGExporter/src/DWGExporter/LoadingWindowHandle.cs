@@ -60,6 +60,7 @@ namespace DWGExporter
             thread.Start();
 
             ready.WaitOne();
+            ready.Dispose();
 
             if (window == null || dispatcher == null)
                 throw new InvalidOperationException("Failed to create loading window.");

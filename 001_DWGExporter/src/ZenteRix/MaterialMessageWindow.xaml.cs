@@ -17,8 +17,8 @@ namespace ZenteRix
             TitleBlock.Text = title;
             MessageBlock.Text = message;
 
-            var warnBrush = TryFindResource("MaterialDesignValidationErrorColor") as Brush;
-            // Falls back to white if the warning brush resource cannot be found.
+            var warnBrush = TryFindResource("MaterialDesignValidationErrorColor") is Color warnColor ? new SolidColorBrush(warnColor) : null;
+            // Falls back to white if the warning color resource cannot be found.
             HeaderIcon.Foreground = isWarning && warnBrush != null ? warnBrush : Brushes.White;
             HeaderIcon.Text = isWarning ? "!" : "i";
             PrimaryButton.Content = primaryButtonText;
