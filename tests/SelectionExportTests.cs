@@ -9,6 +9,7 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using CustomTabSample;
 using g4;
+using Newtonsoft.Json.Linq;
 using Xbim.Ifc;
 using Xbim.Ifc4.GeometricModelResource;
 using Xbim.Ifc4.Kernel;
@@ -103,6 +104,21 @@ namespace Tests
                 if (pair.Key == "Wall 1")
                     Assert.Equal<object>(new Xbim.Ifc4.MeasureResource.IfcInteger(2), properties["Dimensions Layers"]);
             }
+        }
+
+        [Fact]
+        public void VisibleGroupWhoseGeometryIsAllHiddenIsNotExported()
+        {
+            var scene = JObject.Parse(File.ReadAllText(Path.Combine(TestSupport.BinDir, "scenes", "plant.json")));
+            ((JArray)scene.SelectToken("models[0].children[0].children")!).Add(JObject.Parse(
+                "{ 'name': 'Pump', 'children': [ { 'name': 'Pump body', 'hidden': true, 'fragments': [ { 'box': [[1, 1, 0], [2, 2, 1]] } ] } ] }"));
+            string path = Path.Combine(TestSupport.DataRoot, "scene-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, scene.ToString());
+            StandInHost.OpenScene(path);
+
+            var items = (List<ModelItem>)Steps.Call(new MainClass(), "CollectLeafGeometryItemsWithinSelection", TestSupport.Item("Level 1"));
+
+            Assert.Equal(new[] { "Wall 1", "Column 1", "Slab 1", "Shed" }, items.Select(item => item.DisplayName));
         }
 
         /// <summary>
@@ -237,9 +253,10 @@ namespace Tests
                 ModelItem item = stack.Pop();
                 if (item.IsHidden || !(bool)Call(main, "IntersectsSectionBounds", item, b[0], b[1], b[2], b[3], b[4], b[5], false))
                     continue;
-                var children = item.Children.Where(child => child != null && !child.IsHidden).ToList();
+                var children = item.Children.Where(child => child != null).ToList();
                 for (int i = children.Count - 1; i >= 0; i--)
-                    stack.Push(children[i]);
+                    if (!children[i].IsHidden)
+                        stack.Push(children[i]);
                 if (item.FindFirstGeometry() != null && !children.Any(child => child.FindFirstGeometry() != null) && !results.Contains(item))
                     results.Add(item);
             }

@@ -2262,6 +2262,11 @@ namespace CustomTabSample
                 {
                     ModelItem child = children[i];
                     if (child == null) continue;
+                    // A child counts as geometry-bearing even if it is hidden or later pruned by
+                    // the box. Its parent is then not exported, so the parent never carries that
+                    // geometry into the output.
+                    if (child.FindFirstGeometry() != null)
+                        hasGeometryBearingChild = true;
                     // Hidden children are counted here and never pushed, so the check at the top
                     // of the loop mainly catches hidden roots.
                     if (child.IsHidden)
@@ -2269,11 +2274,6 @@ namespace CustomTabSample
                         stats.HiddenBranches++;
                         continue;
                     }
-                    // A child counts as geometry-bearing even if it is later pruned by the box.
-                    // Its parent is then not exported, which avoids exporting the same geometry
-                    // twice through a parent.
-                    if (child.FindFirstGeometry() != null)
-                        hasGeometryBearingChild = true;
 
                     stack.Push(child);
                 }
@@ -2329,9 +2329,10 @@ namespace CustomTabSample
                 for (int i = children.Count - 1; i >= 0; i--)
                 {
                     ModelItem child = children[i];
-                    if (child == null || child.IsHidden) continue;
+                    if (child == null) continue;
                     if (child.FindFirstGeometry() != null)
                         hasGeometryBearingChild = true;
+                    if (child.IsHidden) continue;
                     stack.Push(child);
                 }
 
