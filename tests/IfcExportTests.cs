@@ -172,7 +172,7 @@ namespace Tests
                 }
 
                 string identity = (string)Call("GetModelItemIdentity", item);
-                string key = string.Join("|", new[] { identity, (string)Property(pathContext, "PathIdentity"), (string)Call("GetBoundingBoxSignature", item), (string)Property(pathContext, "FragmentSignature"), ordinal.ToString() }
+                string key = string.Join("|", new[] { identity, (string)Property(pathContext, "PathIdentity"), (string)Call("GetBoundingBoxSignature", item), (string)Property(pathContext, "FragmentSignature") }
                     .Where(part => !string.IsNullOrWhiteSpace(part)));
                 var rootPaths = Array.CreateInstance(pathContext.GetType(), 1);
                 rootPaths.SetValue(pathContext, 0);

@@ -303,9 +303,9 @@ namespace DWGExporter
                         string fullTreePath = IfcSelectionUtilities.GetFullTreePath(modelItem);
                         // The key joins only the non-blank parts with "|", so a missing part
                         // shifts the rest left rather than leaving an empty slot. For example,
-                        // identity "A", a blank path identity, bbox "B", a blank fragment and
-                        // ordinal 2 give "A|B|2". Because the ordinal is part of the key, the same
-                        // path picked again at a different position gets a new key.
+                        // identity "A", a blank path identity, bbox "B" and a blank fragment give
+                        // "A|B". The ordinal is left out, so the same path picked again at a
+                        // different position keeps its key.
                         string selectionKey = string.Join(
                             "|",
                             new[]
@@ -313,8 +313,7 @@ namespace DWGExporter
                                 modelItemIdentity,
                                 pathContext.PathIdentity,
                                 IfcSelectionUtilities.GetBoundingBoxSignature(modelItem),
-                                pathContext.FragmentSignature,
-                                pathOrdinal.ToString()
+                                pathContext.FragmentSignature
                             }.Where(part => !string.IsNullOrWhiteSpace(part)));
 
                         // The key set is case-insensitive. A HashSet.Add that returns false means
