@@ -499,7 +499,20 @@ namespace DWGExporter
                 return;
             }
 
-            Directory.CreateDirectory(outputFolder);
+            try
+            {
+                Directory.CreateDirectory(outputFolder);
+            }
+            catch (Exception ex)
+            {
+                MessageDialog.Show(
+                    "Unable to use this IFC export folder:\n" + ex.Message,
+                    "IFC Exporter",
+                    System.Windows.Forms.MessageBoxButtons.OK,
+                    this);
+                return;
+            }
+
             string outputPath = Path.Combine(outputFolder, fileName);
 
             bool appendToExistingIfc = addToExistingIfcCheckBox.IsChecked == true;
