@@ -1854,6 +1854,7 @@ namespace CustomTabSample
                     conversionEx.GetType().FullName + ": " + conversionEx.Message +
                     "\n\nSee PluginLoad.log for details.",
                     "Selection Export");
+                expNwc = expNwd = false;
             }
 
             if (ifcWasTemporary && File.Exists(intermediateIfcPath))
@@ -1864,7 +1865,8 @@ namespace CustomTabSample
             if (expNwc) exportedFiles.Add(Path.Combine(targetDir, baseName + ".nwc"));
             if (expNwd) exportedFiles.Add(Path.Combine(targetDir, baseName + ".nwd"));
 
-            MessageDialog.Show("Exported:\n" + string.Join("\n", exportedFiles), "Selection Export");
+            if (exportedFiles.Count > 0)
+                MessageDialog.Show("Exported:\n" + string.Join("\n", exportedFiles), "Selection Export");
 
         }
 

@@ -98,6 +98,7 @@ namespace CustomTabSample
                 try
                 {
                     NativeNwcInterop.LiNwcApiTerminate();
+                    NativeNwcInterop.LiNwcApiErrorTerminate();
                 }
                 finally
                 {
