@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using DWGExporter;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -86,6 +88,29 @@ namespace Tests
 
             Assert.False(result.IsEntitled);
             Assert.False(result.IsFeature1Enabled);
+        }
+
+        [Fact]
+        public void DamagedConfigFileIsNotOverwrittenWithDefaultsOnExit()
+        {
+            string before = File.ReadAllText(AppConfigManager.ConfigPath);
+            const string damaged = "{\n  \"EntitlementKey\": \"ABCD-1234\",\n  \"ExportDwg\": tr";
+            try
+            {
+                File.WriteAllText(AppConfigManager.ConfigPath, damaged);
+                AppConfigManager.Load();
+                // The ProcessExit handler registered by the static constructor.
+                var handlers = typeof(AppConfigManager).GetNestedTypes(BindingFlags.NonPublic).Single(t => t.GetField("<>9") != null);
+                handlers.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).Single(m => m.Name.Contains(".cctor"))
+                    .Invoke(handlers.GetField("<>9")!.GetValue(null), new object?[] { null, EventArgs.Empty });
+
+                Assert.Equal(damaged, File.ReadAllText(AppConfigManager.ConfigPath));
+            }
+            finally
+            {
+                File.WriteAllText(AppConfigManager.ConfigPath, before);
+                AppConfigManager.Load();
+            }
         }
     }
 }

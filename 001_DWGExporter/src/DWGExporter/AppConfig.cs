@@ -50,6 +50,12 @@ namespace DWGExporter
 
         private static DateTime _lastWriteTimeUtc = DateTime.MinValue;
 
+        /// <summary>
+        /// True while the config in memory holds defaults because the file could not be read, so
+        /// the exit save does not overwrite the user's file with them.
+        /// </summary>
+        private static bool _loadFailed;
+
         public static AppConfig Config { get; private set; } = new AppConfig();
 
         public static string ConfigPath
@@ -60,9 +66,10 @@ namespace DWGExporter
         static AppConfigManager()
         {
             // Loading in the static constructor means the first access to Config already reflects
-            // disk, and ProcessExit persists any in-memory changes on shutdown.
+            // disk, and ProcessExit persists any in-memory changes on shutdown unless the file
+            // could not be read and nothing has been saved since.
             Load();
-            AppDomain.CurrentDomain.ProcessExit += (_, __) => Save();
+            AppDomain.CurrentDomain.ProcessExit += (_, __) => { if (!_loadFailed) Save(); };
         }
 
         public static void Load()
@@ -145,6 +152,7 @@ namespace DWGExporter
                     loadedFromFile = true;
                 }
 
+                _loadFailed = false;
                 var outputPreferencesMigrated = MigrateDwgOutputPreferences(Config);
                 var keyImported = TryImportInstallerEntitlementKey(Config);
 
@@ -157,6 +165,7 @@ namespace DWGExporter
             catch
             {
                 Config = new AppConfig();
+                _loadFailed = true;
                 // A failed read stamps the current time so EnsureLatest does not retry on every
                 // call until the file is written again.
                 _lastWriteTimeUtc = DateTime.UtcNow;
@@ -183,6 +192,7 @@ namespace DWGExporter
             var json = JsonConvert.SerializeObject(Config, Formatting.Indented);
             File.WriteAllText(ConfigFile, json);
             _lastWriteTimeUtc = File.GetLastWriteTimeUtc(ConfigFile);
+            _loadFailed = false;
         }
 
         private static bool MigrateDwgOutputPreferences(AppConfig config)
