@@ -34,13 +34,20 @@ namespace CustomTabSample
         public static AppConfig Config { get; private set; } = new AppConfig();
 
         /// <summary>
+        /// True while Config holds defaults because the file could not be read, so the exit save
+        /// does not overwrite the user's settings with them.
+        /// </summary>
+        static bool _loadFailed;
+
+        /// <summary>
         /// The static constructor loads the file on first use and saves again on process exit, so
-        /// unsaved edits to Config still reach disk.
+        /// unsaved edits to Config still reach disk, unless the file could not be read and nothing
+        /// has been saved since.
         /// </summary>
         static AppConfigManager()
         {
             Load();
-            AppDomain.CurrentDomain.ProcessExit += (_, __) => Save();
+            AppDomain.CurrentDomain.ProcessExit += (_, __) => { if (!_loadFailed) Save(); };
         }
 
         public static void Load()
@@ -50,11 +57,13 @@ namespace CustomTabSample
                 if (File.Exists(ConfigFile))
                     Config = JsonConvert.DeserializeObject<AppConfig>(File.ReadAllText(ConfigFile)) ?? new AppConfig();
                 NormalizeOutputSelection();
+                _loadFailed = false;
             }
             catch
             {
                 Config = new AppConfig();
                 NormalizeOutputSelection();
+                _loadFailed = true;
             }
         }
 
@@ -66,6 +75,7 @@ namespace CustomTabSample
                 Directory.CreateDirectory(ConfigDir);
                 var json = JsonConvert.SerializeObject(Config, Formatting.Indented);
                 File.WriteAllText(ConfigFile, json);
+                _loadFailed = false;
             }
             catch
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace DWGExporter
@@ -135,10 +136,11 @@ namespace DWGExporter
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Initialize()
         {
             // Exchange sets the flag before any work, so only the first caller across threads runs
-            // the setup; later callers may return while it is still running.
+            // the setup; the method is synchronized, so later callers wait until it has finished.
             if (Interlocked.Exchange(ref _initialized, 1) == 1)
             {
                 return;

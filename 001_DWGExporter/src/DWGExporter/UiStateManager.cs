@@ -84,8 +84,10 @@ namespace DWGExporter
                 }
                 catch
                 {
+                    // The empty state is not marked as loaded, so the next Load rereads the file
+                    // rather than keeping the empty state as current.
                     State = CreateEmptyState();
-                    _isLoaded = true;
+                    _isLoaded = false;
                     _loadedFileWriteTimeUtc = currentFileWriteTimeUtc;
                 }
             }

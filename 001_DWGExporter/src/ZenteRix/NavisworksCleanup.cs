@@ -206,9 +206,10 @@ namespace ZenteRix
                         removed++;
                 }
 
-                // Returns true even when some or all removals failed, which stops the COM paths
-                // from running; per-item failures are already recorded by TryRemoveManaged.
-                return true;
+                // Returns true when something was removed or there was nothing to remove, which
+                // stops the COM paths from running; when every removal failed they are tried next.
+                // Per-item failures are already recorded by TryRemoveManaged.
+                return removed > 0 || allItems.Count == 0;
             }
             catch (Exception ex)
             {
@@ -564,9 +565,9 @@ namespace ZenteRix
                 return false;
             try
             {
-                // GetProperty never throws, so this returns true for any non-null object; the same
-                // holds for TryDetectMethod.
-                var _ = GetProperty(obj, name);
+                // InvokeMember throws when the member is missing, so a missing property is false;
+                // TryDetectMethod does the same for a method.
+                var _ = obj.GetType().InvokeMember(name, BindingFlags.GetProperty, null, obj, null);
                 return true;
             }
             catch
@@ -581,7 +582,7 @@ namespace ZenteRix
                 return false;
             try
             {
-                var _ = TryCall(obj, name);
+                var _ = obj.GetType().InvokeMember(name, BindingFlags.InvokeMethod, null, obj, new object[0]);
                 return true;
             }
             catch
