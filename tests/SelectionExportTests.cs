@@ -9,6 +9,7 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using CustomTabSample;
 using g4;
+using Newtonsoft.Json.Linq;
 using Xbim.Ifc;
 using Xbim.Ifc4.GeometricModelResource;
 using Xbim.Ifc4.Kernel;
@@ -130,6 +131,54 @@ namespace Tests
             Assert.True(MeshClipperManual.IsFullyContainedInAabb(clipped, 0, 10, 0, 10, 0, 10));
             Assert.All(MeshTriangles(clipped), t => Assert.True(Dot(Normal(t), normal) > 0, "winding kept"));
             Assert.Equal(new[] { new Vector3d(ax, ay, az), new Vector3d(bx, by, bz), new Vector3d(cx, cy, cz) }, MeshTriangles(mesh).Single());
+        }
+
+        /// <summary>Two sibling leaves of the same name each keep their own properties.</summary>
+        [Fact]
+        public void SelectionPropertiesKeepItemsOfEqualPath()
+        {
+            var scene = JObject.Parse(File.ReadAllText(Path.Combine(TestSupport.BinDir, "scenes", "plant.json")));
+            scene.SelectToken("models[0].children[0].children[1]")!["name"] = "Wall 1";
+            string path = Path.Combine(TestSupport.DataRoot, "scene-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, scene.ToString());
+            StandInHost.OpenScene(path);
+            var selection = new ModelItemCollection { TestSupport.Item("Level 1") };
+
+            var properties = new NavisPropertiesDumper().CollectPropertiesForSelection(selection);
+
+            Assert.Equal(4, properties.Count);
+            Assert.Equal(new[] { "Basic Wall", "Concrete Column" },
+                new[] { "Plant.nwc/Level 1/Wall 1", "Plant.nwc/Level 1/Wall 1 (2)" }.Select(key => properties[key]["Item"]["Type"]));
+        }
+
+        /// <summary>
+        /// Colour from property text: "fp color" JSON with spaces after the colons, and dot-decimal
+        /// diffuse channels under a comma-decimal culture.
+        /// </summary>
+        [Fact]
+        public void ColourIsReadFromPropertyText()
+        {
+            var fpColour = new Dictionary<string, Dictionary<string, string>>
+            {
+                ["Material"] = new Dictionary<string, string> { ["FP Color"] = "TEXT: { \"R\": 0, \"G\": 51, \"B\": 255, \"A\": 255, \"value\": \"Argb\", \"type\": \"color\" }" },
+            };
+            var diffuse = new Dictionary<string, Dictionary<string, string>>
+            {
+                ["Material"] = new Dictionary<string, string> { ["Diffuse.Red"] = "0.5", ["Diffuse.Green"] = "0.25", ["Diffuse.Blue"] = "1", ["Transparent"] = "0.25" },
+            };
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.True(NavisColorHelper.TryExtractColor(fpColour, out float r, out float g, out float b, out float a));
+                Assert.Equal(new[] { 0f, 0.2f, 1f, 1f }, new[] { r, g, b, a });
+                Assert.True(NavisColorHelper.TryExtractColor(diffuse, out r, out g, out b, out a));
+                Assert.Equal(new[] { 0.5f, 0.25f, 1f, 0.75f }, new[] { r, g, b, a });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         private static IfcTriangulatedFaceSet FaceSet(IfcBuildingElementProxy element)

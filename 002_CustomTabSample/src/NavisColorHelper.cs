@@ -1,6 +1,7 @@
 using Autodesk.Navisworks.Api;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace CustomTabSample
 {
@@ -66,6 +67,19 @@ namespace CustomTabSample
             float? redVal = null, greenVal = null, blueVal = null;
             float? transparency = null;
 
+            // Check "transparent" first, so a colour found before it still gets its alpha
+            foreach (var innerDic in props.Values)
+            {
+                foreach (var kvp in innerDic)
+                {
+                    if (!transparency.HasValue && kvp.Key.ToLowerInvariant().Contains("transparent"))
+                    {
+                        if (TryParseFloat(kvp.Value, out float t))
+                            transparency = t;
+                    }
+                }
+            }
+
             // The first matching key in dictionary enumeration order wins, so which category
             // supplies the colour depends on insertion order, not on any priority. A null props
             // throws.
@@ -75,13 +89,6 @@ namespace CustomTabSample
                 {
                     string k = kvp.Key.ToLowerInvariant();
                     string v = kvp.Value;
-
-                    // Check "transparent"
-                    if (!transparency.HasValue && k.Contains("transparent"))
-                    {
-                        if (TryParseFloat(v, out float t))
-                            transparency = t;
-                    }
 
                     // "diffuse.red", "diffuse.green", "diffuse.blue"
                     if (k.EndsWith("diffuse.red"))
@@ -183,7 +190,9 @@ namespace CustomTabSample
             {
                 raw = raw.Substring(colon + 1).Trim();
             }
-            return float.TryParse(raw, out f);
+            // Dot decimals first, then the current culture's own form (as the dumper writes it)
+            return float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ||
+                   float.TryParse(raw, out f);
         }
 
         private static bool TryParseCommaTriple(string raw, out float r, out float g, out float b)
@@ -229,7 +238,7 @@ namespace CustomTabSample
 
             var rxMatch = System.Text.RegularExpressions.Regex.Match(
                 raw, 
-                @"""R"":(?<R>\d+).*?""G"":(?<G>\d+).*?""B"":(?<B>\d+)(.*?""A"":(?<A>\d+))?",
+                @"""R"":\s*(?<R>\d+).*?""G"":\s*(?<G>\d+).*?""B"":\s*(?<B>\d+)(.*?""A"":\s*(?<A>\d+))?",
                 System.Text.RegularExpressions.RegexOptions.Singleline);
             if (!rxMatch.Success) return false;
 
@@ -272,12 +281,11 @@ namespace CustomTabSample
                 System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (!rxMatch.Success) return false;
 
-            // "[\d\.]+" can capture text such as "1.2.3", which makes float.Parse throw. The
-            // current culture also applies to the parse.
-            r = float.Parse(rxMatch.Groups["r"].Value);
-            g = float.Parse(rxMatch.Groups["g"].Value);
-            b = float.Parse(rxMatch.Groups["b"].Value);
-            a = float.Parse(rxMatch.Groups["a"].Value);
+            // "[\d\.]+" can capture text such as "1.2.3", which makes float.Parse throw.
+            r = float.Parse(rxMatch.Groups["r"].Value, CultureInfo.InvariantCulture);
+            g = float.Parse(rxMatch.Groups["g"].Value, CultureInfo.InvariantCulture);
+            b = float.Parse(rxMatch.Groups["b"].Value, CultureInfo.InvariantCulture);
+            a = float.Parse(rxMatch.Groups["a"].Value, CultureInfo.InvariantCulture);
             return true;
         }
         private struct AciColor
@@ -320,10 +328,10 @@ namespace CustomTabSample
             for (int i = 10; i <= 249; i++)
             {
                 int val = i - 10;
-                // For example, i = 28 gives val = 18, so rr = 1 * 51 = 51, gg = 8 * 51 = 408,
-                // which wraps to 152 as a byte, and bb = 0.
+                // For example, i = 28 gives val = 18, so rr = 1 * 51 = 51, gg = (8 % 6) * 51 = 102
+                // and bb = 0.
                 byte rr = (byte)((val / 10) % 6 * 51);
-                byte gg = (byte)(val % 10 * 51);
+                byte gg = (byte)(val % 10 % 6 * 51);
                 byte bb = (byte)(((val / 60) % 6) * 51);
                 list.Add(new AciColor(rr, gg, bb));
             }

@@ -177,11 +177,15 @@ namespace CustomTabSample
             {
                 // e.g. "Model.nwd/Building.rvt/Level 1/Generic Models/Pipe"
                 string fullPath = GetFullItemPath(mi);
+                // Items with equal paths (e.g. sibling parts of the same name) get " (2)", " (3)", ...
+                string key = fullPath;
+                for (int n = 2; resultDict.ContainsKey(key); n++)
+                    key = fullPath + " (" + n + ")";
 
                 // Collect the nested dictionary for this item
                 var allProps = CollectAllPropertiesDict(mi);
-                // Store it under fullPath
-                resultDict[fullPath] = allProps;
+                // Store it under its path key
+                resultDict[key] = allProps;
             }
 
             return resultDict;

@@ -1,12 +1,14 @@
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace DWGExporter
 {
     public static class NavisColorScanner
     {
         /// <summary>
-        /// Tries to find a distinct RGB triple among all properties in navisProps
-        /// whose key contains "Red", "Green", or "Blue".
+        /// Tries to find a distinct RGB triple among the properties of one category in navisProps
+        /// whose key holds the word "Red", "Green", or "Blue".
         /// </summary>
         public static bool TryFindRGBInNavisProps(
             Dictionary<string, Dictionary<string, string>> navisProps,
@@ -22,6 +24,8 @@ namespace DWGExporter
             foreach (var kvp in navisProps)
             {
                 var dict = kvp.Value;
+                // All three channels must come from the same category
+                gotR = gotG = gotB = false;
 
                 foreach (var pair in dict)
                 {
@@ -29,9 +33,11 @@ namespace DWGExporter
                     string rawVal = pair.Value; // e.g. "140" or "Red: 140"
 
                     string propLower = propName.ToLowerInvariant();
+                    // The channel name must stand alone (no letter either side), so "Measured
+                    // Length" is not red
 
                     // Try parse R
-                    if (!gotR && propLower.Contains("red"))
+                    if (!gotR && Regex.IsMatch(propLower, "(?<![a-z])red(?![a-z])"))
                     {
                         if (TryParseFloat(rawVal, out float rVal))
                         {
@@ -40,7 +46,7 @@ namespace DWGExporter
                         }
                     }
                     // Try parse G
-                    else if (!gotG && propLower.Contains("green"))
+                    else if (!gotG && Regex.IsMatch(propLower, "(?<![a-z])green(?![a-z])"))
                     {
                         if (TryParseFloat(rawVal, out float gVal))
                         {
@@ -49,7 +55,7 @@ namespace DWGExporter
                         }
                     }
                     // Try parse B
-                    else if (!gotB && propLower.Contains("blue"))
+                    else if (!gotB && Regex.IsMatch(propLower, "(?<![a-z])blue(?![a-z])"))
                     {
                         if (TryParseFloat(rawVal, out float bVal))
                         {
@@ -69,7 +75,7 @@ namespace DWGExporter
         }
 
         /// <summary>
-        /// Parses with the current culture, so a decimal comma or point depends on the user's
+        /// Parses dot-decimal text, as the property dumper writes numbers, whatever the user's
         /// locale.
         /// </summary>
         private static bool TryParseFloat(string rawVal, out float fval)
@@ -87,7 +93,7 @@ namespace DWGExporter
                 rawVal = rawVal.Substring(colonIdx + 1).Trim();
             }
 
-            return float.TryParse(rawVal, out fval);
+            return float.TryParse(rawVal, NumberStyles.Float, CultureInfo.InvariantCulture, out fval);
         }
     }
 }
