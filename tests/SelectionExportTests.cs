@@ -148,6 +148,19 @@ namespace Tests
             Assert.Equal(new[] { new Vector3d(ax, ay, az), new Vector3d(bx, by, bz), new Vector3d(cx, cy, cz) }, MeshTriangles(mesh).Single());
         }
 
+        /// <summary>A fragment takes the colour its vertices carry as red, green, blue and alpha channels.</summary>
+        [Fact]
+        public void FragmentColourIsReadFromTheVertexChannels()
+        {
+            TestSupport.OpenScene("plant.json");
+            var path = ((List<InwOaPath3>)Steps.Call(new MainClass(), "GetExactComPaths", TestSupport.Item("Column 1"))).Single();
+            var collector = new PrimitiveCollector();
+
+            path.Fragments().Cast<InwOaFragment3>().Single().GenerateSimplePrimitives(nwEVertexProperty.eCOLOR, collector);
+
+            Assert.Equal(new[] { 0.2, 0.2, 0.8, 0.5 }, collector.FragmentColor.Select(channel => Math.Round(channel, 2)));
+        }
+
         /// <summary>Two sibling leaves of the same name each keep their own properties.</summary>
         [Fact]
         public void SelectionPropertiesKeepItemsOfEqualPath()
@@ -167,8 +180,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Colour from property text: "fp color" JSON with spaces after the colons, and dot-decimal
-        /// diffuse channels under a comma-decimal culture.
+        /// Colour from property text: "fp color" JSON with spaces after the colons, with and
+        /// without a type prefix, and dot-decimal diffuse channels under a comma-decimal culture.
         /// </summary>
         [Fact]
         public void ColourIsReadFromPropertyText()
@@ -187,6 +200,9 @@ namespace Tests
                 CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 Assert.True(NavisColorHelper.TryExtractColor(fpColour, out float r, out float g, out float b, out float a));
                 Assert.Equal(new[] { 0f, 0.2f, 1f, 1f }, new[] { r, g, b, a });
+                fpColour["Material"]["FP Color"] = "{ \"R\": 51, \"G\": 51, \"B\": 255 }";
+                Assert.True(NavisColorHelper.TryExtractColor(fpColour, out r, out g, out b, out a));
+                Assert.Equal(new[] { 0.2f, 0.2f, 1f, 1f }, new[] { r, g, b, a });
                 Assert.True(NavisColorHelper.TryExtractColor(diffuse, out r, out g, out b, out a));
                 Assert.Equal(new[] { 0.5f, 0.25f, 1f, 0.75f }, new[] { r, g, b, a });
             }

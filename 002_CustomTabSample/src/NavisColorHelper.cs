@@ -230,8 +230,9 @@ namespace CustomTabSample
             if (string.IsNullOrWhiteSpace(raw)) return false;
 
             // e.g. TEXT: { "R": 0, "G": 46, "B": 181, "A": 255, "value": "Argb", "type": "color" }
+            // Only a prefix before the brace is cut; without one the first colon follows "R".
             int colon = raw.IndexOf(':');
-            if (colon >= 0)
+            if (colon >= 0 && colon < raw.IndexOf('{'))
             {
                 raw = raw.Substring(colon + 1).Trim();
             }

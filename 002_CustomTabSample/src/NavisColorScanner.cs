@@ -1,18 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace CustomTabSample
 {
     /// <summary>
-    /// Looser than TryExtractColor: it matches any key containing the colour word, so names like
-    /// "Hundred" or "Centred" also count as red.
+    /// Looser than TryExtractColor: it matches any key holding the colour word.
     /// </summary>
     public static class NavisColorScanner
     {
         /// <summary>
         /// Scans a flattened dictionary of { categoryName => { propName => rawVal } }
-        /// for any property containing "red", "green", or "blue" in its name.
-        /// Returns true only if all three were found.
+        /// for the properties of one category holding the word "red", "green", or "blue" in their
+        /// names. Returns true only if all three were found.
         /// </summary>
         public static bool TryFindRGBInNavisProps(
             Dictionary<string, Dictionary<string, string>> navisProps,
@@ -29,6 +30,8 @@ namespace CustomTabSample
             foreach (var cat in navisProps)
             {
                 var propsDict = cat.Value;
+                // All three channels must come from the same category
+                gotR = gotG = gotB = false;
 
                 foreach (var prop in propsDict)
                 {
@@ -37,8 +40,8 @@ namespace CustomTabSample
 
                     string kLower = k.ToLowerInvariant();
 
-                    // ---- CHECK IF PROPERTY NAME CONTAINS "red" ----
-                    if (!gotR && kLower.Contains("red"))
+                    // ---- CHECK IF PROPERTY NAME HOLDS THE WORD "red" (so "Hundred" is not red) ----
+                    if (!gotR && Regex.IsMatch(kLower, "(?<![a-z])red(?![a-z])"))
                     {
                         if (TryParseFloat(v, out float fr))
                         {
@@ -46,8 +49,8 @@ namespace CustomTabSample
                             gotR = true;
                         }
                     }
-                    // ---- CHECK IF PROPERTY NAME CONTAINS "green" ----
-                    else if (!gotG && kLower.Contains("green"))
+                    // ---- CHECK IF PROPERTY NAME HOLDS THE WORD "green" ----
+                    else if (!gotG && Regex.IsMatch(kLower, "(?<![a-z])green(?![a-z])"))
                     {
                         if (TryParseFloat(v, out float fg))
                         {
@@ -55,8 +58,8 @@ namespace CustomTabSample
                             gotG = true;
                         }
                     }
-                    // ---- CHECK IF PROPERTY NAME CONTAINS "blue" ----
-                    else if (!gotB && kLower.Contains("blue"))
+                    // ---- CHECK IF PROPERTY NAME HOLDS THE WORD "blue" ----
+                    else if (!gotB && Regex.IsMatch(kLower, "(?<![a-z])blue(?![a-z])"))
                     {
                         if (TryParseFloat(v, out float fb))
                         {
@@ -97,7 +100,9 @@ namespace CustomTabSample
                 rawVal = rawVal.Substring(colonPos + 1).Trim();
             }
 
-            return float.TryParse(rawVal, out fval);
+            // Dot decimals first, then the current culture's own form (as the dumper writes it)
+            return float.TryParse(rawVal, NumberStyles.Float, CultureInfo.InvariantCulture, out fval) ||
+                   float.TryParse(rawVal, out fval);
         }
     }
 }

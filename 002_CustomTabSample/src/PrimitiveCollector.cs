@@ -73,10 +73,18 @@ public class PrimitiveCollector : InwSimplePrimitivesCB
         try
         {
             Array colorArr = v.color as Array;
+            if (colorArr != null && colorArr.Length >= 3)
+            {
+                // Float channels red, green, blue and optionally alpha in 0..1, as the callback
+                // hands them.
+                int lb = colorArr.GetLowerBound(0);
+                float af = colorArr.Length > 3 ? Convert.ToSingle(colorArr.GetValue(lb + 3)) : 1f;
+                return new float[] { Convert.ToSingle(colorArr.GetValue(lb)), Convert.ToSingle(colorArr.GetValue(lb + 1)), Convert.ToSingle(colorArr.GetValue(lb + 2)), af };
+            }
             if (colorArr != null && colorArr.Length > 0)
             {
                 int c = Convert.ToInt32(colorArr.GetValue(1));
-                // The packed int is read as ARGB, for example 0xFF804020 gives a=255, r=128, g=64,
+                // A single packed int is read as ARGB, for example 0xFF804020 gives a=255, r=128, g=64,
                 // b=32, returned as RGBA floats 0.502, 0.251, 0.125, 1.0.
                 byte a = (byte)((c >> 24) & 0xFF);
                 byte r = (byte)((c >> 16) & 0xFF);

@@ -99,7 +99,7 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         object coord { get; }
 
         /// <summary>
-        /// With eCOLOR a 1-based array of one int, the colour packed as ARGB
+        /// With eCOLOR a 1-based array of 4 floats: red, green, blue and alpha in 0..1
         /// (alpha = 1 - transparency); with eNONE null.
         /// </summary>
         object color { get; }
@@ -481,8 +481,13 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
             Array color = null;
             if (withColor)
             {
-                color = Array.CreateInstance(typeof(int), new[] { 1 }, new[] { 1 });
-                color.SetValue(_packedColor, 1);
+                color = Array.CreateInstance(typeof(float), new[] { 4 }, new[] { 1 });
+                for (int channel = 0; channel < 4; channel++)
+                {
+                    // Red, green and blue sit at bits 16, 8 and 0, alpha at bit 24.
+                    int shift = channel == 3 ? 24 : 16 - (channel * 8);
+                    color.SetValue(((_packedColor >> shift) & 0xFF) / 255f, channel + 1);
+                }
             }
 
             return new ComVertex(coord, color);

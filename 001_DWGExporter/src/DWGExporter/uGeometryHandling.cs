@@ -129,10 +129,13 @@ namespace DWGExporter
 
             foreach (ModelItem item in renderableItems)
             {
-                // Two items with identical display-name paths share a key, and the later one
-                // overwrites the earlier.
+                // Items with identical display-name paths get " (2)", " (3)", ... so none
+                // overwrites another.
                 var fullPath = GetFullItemPath(item);
-                allProperties[fullPath] = CollectAllPropertiesDict(item);
+                var key = fullPath;
+                for (int n = 2; allProperties.ContainsKey(key); n++)
+                    key = fullPath + " (" + n + ")";
+                allProperties[key] = CollectAllPropertiesDict(item);
             }
 
             return allProperties;
