@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace CustomTabSample
@@ -126,10 +127,11 @@ namespace CustomTabSample
             return path;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Initialize()
         {
-            // Exchange makes only the first caller run setup, even across threads; later callers
-            // return at once, possibly before setup finishes.
+            // Exchange makes only the first caller run setup, even across threads; the method is
+            // synchronized, so later callers wait until setup has finished.
             if (Interlocked.Exchange(ref _initialized, 1) == 1)
             {
                 return;

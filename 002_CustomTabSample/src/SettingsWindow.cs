@@ -108,8 +108,10 @@ namespace CustomTabSample
         void OnClosed(object sender, EventArgs e)
         {
             // Writes every panel state on close, covering changes missed while the apply guard was
-            // set.
+            // set. Any close other than Run reloads the saved settings, dropping unsaved edits.
             SaveAllExpanderStates();
+            if (!RunRequested)
+                viewModel.Load();
         }
 
         void RegisterAllExpanderStates()

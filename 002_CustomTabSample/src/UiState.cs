@@ -75,10 +75,10 @@ namespace CustomTabSample
                 }
                 catch
                 {
-                    // Unreadable files give empty state but remember the timestamp, so the same
-                    // bad file is not parsed again until it changes.
+                    // Unreadable files give empty state, not marked as loaded, so the next Load
+                    // rereads the file rather than keeping the empty state as current.
                     State = CreateEmptyState();
-                    _isLoaded = true;
+                    _isLoaded = false;
                     _loadedFileWriteTimeUtc = currentWriteTimeUtc;
                 }
             }
