@@ -63,7 +63,7 @@ namespace Tests
         [Fact]
         public void AppendingKeepsTheFirstItemsAndAddsTheNewOnesToTheSameProjectInItsUnit()
         {
-            OpenPlant(scene => scene["displayUnits"] = "Feet");
+            TestSupport.OpenPlant(scene => scene["displayUnits"] = "Feet");
             string ifc = Path.Combine(_folder, "Append.ifc");
             Export(ifc, false, "Wall 1", "Column 1");
             TestSupport.OpenScene("plant.json");
@@ -83,7 +83,7 @@ namespace Tests
         [Fact]
         public void SelectionWithoutTrianglesFailsAndLeavesNoFile()
         {
-            OpenPlant(scene => ((JArray)scene.SelectToken("models[0].children[0].children")!).Add(JObject.Parse(
+            TestSupport.OpenPlant(scene => ((JArray)scene.SelectToken("models[0].children[0].children")!).Add(JObject.Parse(
                 "{ 'name': 'Centreline', 'fragments': [ { 'vertices': [[0, 0, 0], [4, 0, 0]], 'lines': [[0, 1]] } ] }")));
             string ifc = Path.Combine(_folder, "Empty.ifc");
 
@@ -120,7 +120,7 @@ namespace Tests
         [InlineData("Meters", "Mils", "mil", 157480.314961)]
         public void LengthUnitComesFromTheDisplayUnits(string units, string displayUnits, string unitName, double wallLength)
         {
-            OpenPlant(scene =>
+            TestSupport.OpenPlant(scene =>
             {
                 scene["units"] = units;
                 scene["displayUnits"] = displayUnits;
@@ -146,7 +146,7 @@ namespace Tests
         [InlineData("{ 'Fade Transparency': 0.9 }", 0.0)]
         public void TransparencyIsReadFromTheProperties(string material, double transparency)
         {
-            OpenPlant(scene => scene.SelectToken("models[0].children[0].children[0]")!["properties"]!["Material"] = JObject.Parse(material));
+            TestSupport.OpenPlant(scene => scene.SelectToken("models[0].children[0].children[0]")!["properties"]!["Material"] = JObject.Parse(material));
             string ifc = Path.Combine(_folder, "Transparency.ifc");
 
             Export(ifc, false, "Wall 1");
@@ -229,15 +229,6 @@ namespace Tests
             }
 
             return info.GetValue(target);
-        }
-
-        private static void OpenPlant(Action<JObject> edit)
-        {
-            var scene = JObject.Parse(File.ReadAllText(Path.Combine(TestSupport.BinDir, "scenes", "plant.json")));
-            edit(scene);
-            string path = Path.Combine(TestSupport.DataRoot, "scene-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, scene.ToString());
-            StandInHost.OpenScene(path);
         }
 
         private static IEnumerable<IfcTriangulatedFaceSet> FaceSets(IfcBuildingElementProxy element)

@@ -109,12 +109,8 @@ namespace Tests
         [Fact]
         public void VisibleGroupWhoseGeometryIsAllHiddenIsNotExported()
         {
-            var scene = JObject.Parse(File.ReadAllText(Path.Combine(TestSupport.BinDir, "scenes", "plant.json")));
-            ((JArray)scene.SelectToken("models[0].children[0].children")!).Add(JObject.Parse(
-                "{ 'name': 'Pump', 'children': [ { 'name': 'Pump body', 'hidden': true, 'fragments': [ { 'box': [[1, 1, 0], [2, 2, 1]] } ] } ] }"));
-            string path = Path.Combine(TestSupport.DataRoot, "scene-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, scene.ToString());
-            StandInHost.OpenScene(path);
+            TestSupport.OpenPlant(scene => ((JArray)scene.SelectToken("models[0].children[0].children")!).Add(JObject.Parse(
+                "{ 'name': 'Pump', 'children': [ { 'name': 'Pump body', 'hidden': true, 'fragments': [ { 'box': [[1, 1, 0], [2, 2, 1]] } ] } ] }")));
 
             var items = (List<ModelItem>)Steps.Call(new MainClass(), "CollectLeafGeometryItemsWithinSelection", TestSupport.Item("Level 1"));
 
@@ -165,11 +161,7 @@ namespace Tests
         [Fact]
         public void SelectionPropertiesKeepItemsOfEqualPath()
         {
-            var scene = JObject.Parse(File.ReadAllText(Path.Combine(TestSupport.BinDir, "scenes", "plant.json")));
-            scene.SelectToken("models[0].children[0].children[1]")!["name"] = "Wall 1";
-            string path = Path.Combine(TestSupport.DataRoot, "scene-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, scene.ToString());
-            StandInHost.OpenScene(path);
+            TestSupport.OpenPlant(scene => scene.SelectToken("models[0].children[0].children[1]")!["name"] = "Wall 1");
             var selection = new ModelItemCollection { TestSupport.Item("Level 1") };
 
             var properties = new NavisPropertiesDumper().CollectPropertiesForSelection(selection);

@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +43,18 @@ namespace Tests
         public static Document OpenScene(string name)
         {
             return StandInHost.OpenScene(Path.Combine(BinDir, "scenes", name));
+        }
+
+        /// <summary>
+        /// Opens tests/scenes/plant.json after <paramref name="edit"/> has changed a copy of it.
+        /// </summary>
+        public static Document OpenPlant(Action<JObject> edit)
+        {
+            var scene = JObject.Parse(File.ReadAllText(Path.Combine(BinDir, "scenes", "plant.json")));
+            edit(scene);
+            string path = Path.Combine(DataRoot, "scene-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, scene.ToString());
+            return StandInHost.OpenScene(path);
         }
 
         public static ModelItem Item(string displayName)
