@@ -2049,11 +2049,11 @@ if (TryActivateExistingWindow("DWGExporter.ExportDwgWindow", "Export DWG"))
                             continue;
                         }
 
-                        long beforeBytes = dxfWriter.MeshCount;
+                        long meshCountBefore = dxfWriter.MeshCount;
                         dxfWriter.AppendMesh(logicalMesh);
                         // A group the writer did not accept, with MeshCount unchanged, is neither
                         // counted nor given pipe points.
-                        if (dxfWriter.MeshCount == beforeBytes)
+                        if (dxfWriter.MeshCount == meshCountBefore)
                         {
                             continue;
                         }
