@@ -1098,8 +1098,7 @@ namespace DWGExporter
 
         private void OnAddCenterPointsChanged(object sender, RoutedEventArgs e)
         {
-            var add = addCenterPointsCheckbox?.IsChecked == true;
-            AppConfigManager.Config.AddPointsToPipe = add;
+            AppConfigManager.Config.AddPointsToPipe = addCenterPointsCheckbox?.IsChecked == true;
             AppConfigManager.Save();
         }
 
