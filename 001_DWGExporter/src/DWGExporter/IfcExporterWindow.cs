@@ -295,7 +295,7 @@ namespace DWGExporter
                         // exactPathContexts.
                         pathContext.PathOrdinal = pathOrdinal;
 
-                        ModelItem modelItem = ComApiBridge.ToModelItem((InwOaPath)pathContext.Path);
+                        ModelItem modelItem = ComApiBridge.ToModelItem(pathContext.Path);
                         if (modelItem == null || !IfcSelectionUtilities.HasGeometryBelow(modelItem))
                             continue;
 

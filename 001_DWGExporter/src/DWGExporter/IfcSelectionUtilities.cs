@@ -308,7 +308,7 @@ namespace DWGExporter
                     if (!(rawPath is InwOaPath3 path))
                         continue;
 
-                    var resolvedModelItem = ComApiBridge.ToModelItem(path as InwOaPath);
+                    var resolvedModelItem = ComApiBridge.ToModelItem(path);
                     // && binds tighter than ||. The path is skipped when it resolves to nothing,
                     // or when it is neither the same instance as item nor Equals it.
                     if (resolvedModelItem == null || !ReferenceEquals(resolvedModelItem, item) && !resolvedModelItem.Equals(item))
