@@ -339,8 +339,7 @@ namespace DWGExporter
                         }
                     }
 
-                    var attachedPropertySets = AttachProperties(model, product, payload, stableProductKey, logger);
-                    propertySetsWritten += attachedPropertySets;
+                    propertySetsWritten += AttachProperties(model, product, payload, stableProductKey, logger);
                 }
 
                 // The commit comes before SaveAs. The validation after it reopens the written file
@@ -543,8 +542,7 @@ namespace DWGExporter
             {
                 try
                 {
-                    var oPath = pathContext.Path;
-                    var pathModelItem = ComApiBridge.ToModelItem(oPath);
+                    var pathModelItem = ComApiBridge.ToModelItem(pathContext.Path);
                     var navisProps = pathModelItem != null
                         ? _propertyDumper.CollectAllPropertiesDetailed(pathModelItem) ?? new Dictionary<string, Dictionary<string, NavisPropertyValueRecord>>(StringComparer.OrdinalIgnoreCase)
                         : new Dictionary<string, Dictionary<string, NavisPropertyValueRecord>>(StringComparer.OrdinalIgnoreCase);

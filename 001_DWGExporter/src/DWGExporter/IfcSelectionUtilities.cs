@@ -337,11 +337,9 @@ namespace DWGExporter
             if (rootPaths == null || rootPaths.Count == 0 || candidatePaths == null)
                 return new List<IfcPathContext>();
 
-            var filtered = candidatePaths
+            return candidatePaths
                 .Where(candidatePath => rootPaths.Any(rootPath => TryMatchRootPath(candidatePath, rootPath, out _)))
                 .ToList();
-
-            return filtered;
         }
 
         public static bool TryMatchRootPath(
