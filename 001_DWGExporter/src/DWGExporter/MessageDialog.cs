@@ -48,7 +48,7 @@ namespace DWGExporter
         /// <summary>
         /// The buttons argument is never used; the window always shows only an OK button.
         /// </summary>
-        public static void Show(string message, string title = "DWG Exporter", System.Windows.Forms.MessageBoxButtons oK = System.Windows.Forms.MessageBoxButtons.OK, Window owner = null)
+        public static void Show(string message, string title = "DWG Exporter", System.Windows.Forms.MessageBoxButtons buttons = System.Windows.Forms.MessageBoxButtons.OK, Window owner = null)
         {
             var window = new MessageWindow(message, title);
             if (owner != null)
