@@ -33,9 +33,9 @@ namespace ZenteRix
 
             // Show loader
             DWGExporter.LoadingWindowHandle loaderRef = null;
-            // Default tuple leaves errorMessages null; reading it below relies on any exception
+            // Default tuple leaves errors null; reading it below relies on any exception
             // from deletion propagating first.
-            var result = default((int deletedCount, int failedCount, List<string> errorMessages));
+            var result = default((int deletedViews, int deletedSets, List<string> errors));
             try
             {
                 loaderRef = DWGExporter.LoadingWindowHandle.Show("Clearing viewpoints...", "");
@@ -48,14 +48,14 @@ namespace ZenteRix
             }
 
             int afterCount = NavisworksCleanup.CountSavedViewpoints(doc);
-            // Removed comes from recounting the document, not from result.deletedCount; Max clamps
+            // Removed comes from recounting the document, not from result.deletedViews; Max clamps
             // it at zero.
             int removed = Math.Max(0, beforeCount - afterCount);
             string summary = new StringBuilder()
                 .AppendLine($"Saved viewpoints removed: {removed}")
                 .AppendLine()
-                .AppendLine(result.errorMessages.Any()
-                    ? "Errors:\n - " + string.Join("\n - ", result.errorMessages)
+                .AppendLine(result.errors.Any()
+                    ? "Errors:\n - " + string.Join("\n - ", result.errors)
                     : "No errors reported.")
                 .ToString();
 

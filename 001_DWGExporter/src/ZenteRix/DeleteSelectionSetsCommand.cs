@@ -33,9 +33,9 @@ namespace ZenteRix
 
             // Show loader
             DWGExporter.LoadingWindowHandle loaderRef = null;
-            // Default tuple leaves errorMessages null; it is only safe to read because any
+            // Default tuple leaves errors null; it is only safe to read because any
             // exception from DeleteAllSets propagates past the summary.
-            var result = default((int deletedCount, int failedCount, List<string> errorMessages));
+            var result = default((int deletedViews, int deletedSets, List<string> errors));
             try
             {
                 loaderRef = DWGExporter.LoadingWindowHandle.Show("Clearing sets...", "");
@@ -48,14 +48,14 @@ namespace ZenteRix
             }
 
             int afterCount = NavisworksCleanup.CountSelectionSets(doc);
-            // Removed comes from recounting the document, not from result.deletedCount; Max clamps
+            // Removed comes from recounting the document, not from result.deletedSets; Max clamps
             // it at zero if the count grew.
             int removed = Math.Max(0, beforeCount - afterCount);
             string summary = new StringBuilder()
                 .AppendLine($"Selection/search sets removed: {removed}")
                 .AppendLine()
-                .AppendLine(result.errorMessages.Any()
-                    ? "Errors:\n - " + string.Join("\n - ", result.errorMessages)
+                .AppendLine(result.errors.Any()
+                    ? "Errors:\n - " + string.Join("\n - ", result.errors)
                     : "No errors reported.")
                 .ToString();
 
