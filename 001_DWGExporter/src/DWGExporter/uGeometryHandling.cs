@@ -7,12 +7,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis; // ? Required for attributes
 using System.Linq;
-using System.Linq;
 using Xbim.Common;
 using Xbim.Common.Geometry;
 using Xbim.IO;
 using Xbim.IO.Memory;
-using Autodesk.Navisworks.Api.Interop.ComApi;
 using Xbim.Ifc4.MeasureResource;
 using static DWGExporter.NavisToIFCExporter;
 using Application = Autodesk.Navisworks.Api.Application;
