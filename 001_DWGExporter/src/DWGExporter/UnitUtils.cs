@@ -93,8 +93,7 @@ namespace DWGExporter
         /// <returns>The unit name as a string (e.g., "Millimeters", "Meters").</returns>
         public static string GetDocumentUnitName()
         {
-            var unit = GetDocumentUnits();
-            return unit.ToString();
+            return GetDocumentUnits().ToString();
         }
 
         public static string GetDocumentUnitDisplayName()
@@ -169,8 +168,7 @@ namespace DWGExporter
         /// <returns>Conversion factor (multiply linear values by this to get millimeters).</returns>
         public static double GetLinearToMillimeterFactor()
         {
-            var documentUnit = GetDocumentUnits();
-            return GetLinearToMillimeterFactor(documentUnit);
+            return GetLinearToMillimeterFactor(GetDocumentUnits());
         }
 
         /// <summary>
