@@ -145,13 +145,13 @@ namespace DWGExporter
                     if (channels.TrueForAll(vv => !float.IsNaN(vv) && !float.IsInfinity(vv) && vv >= 0f && vv <= 255f))
                     {
                         // Alpha defaults to opaque when only three channels are present.
-                        float a3 = channels.Count >= 4 ? NormalizeComponent(channels[3]) : 1f;
+                        float alpha = channels.Count >= 4 ? NormalizeComponent(channels[3]) : 1f;
                         return new float[]
                         {
                             NormalizeComponent(channels[0]),
                             NormalizeComponent(channels[1]),
                             NormalizeComponent(channels[2]),
-                            a3
+                            alpha
                         };
                     }
                 }
