@@ -179,11 +179,11 @@ namespace DWGExporter
                         suffix++;
                     }
 
-                    var ifcDouble = model.Instances.New<Xbim.Ifc4.PropertyResource.IfcPropertySingleValue>();
-                    ifcDouble.Name = new Xbim.Ifc4.MeasureResource.IfcIdentifier(propName);
-                    ifcDouble.NominalValue = CreateNominalValue(kvInner.Value);
+                    var singleValue = model.Instances.New<Xbim.Ifc4.PropertyResource.IfcPropertySingleValue>();
+                    singleValue.Name = new Xbim.Ifc4.MeasureResource.IfcIdentifier(propName);
+                    singleValue.NominalValue = CreateNominalValue(kvInner.Value);
 
-                    rawPset.HasProperties.Add(ifcDouble);
+                    rawPset.HasProperties.Add(singleValue);
                 }
             }
 
