@@ -214,21 +214,21 @@ namespace DWGExporter
                     // the same face set, alongside any style already attached above.
                     if (options.ExportTransparency)
                     {
-                        var surfaceStyle = IFCStore.Instances
+                        var styleRendering = IFCStore.Instances
                             .New<Xbim.Ifc4.PresentationAppearanceResource.IfcSurfaceStyleRendering>();
 
-                        surfaceStyle.Transparency = (double)s.Transparency;
+                        styleRendering.Transparency = (double)s.Transparency;
 
-                        var styleElement = IFCStore.Instances
+                        var surfaceStyle = IFCStore.Instances
                             .New<Xbim.Ifc4.PresentationAppearanceResource.IfcSurfaceStyle>();
 
-                        styleElement.Name = "MaterialStyle";
-                        styleElement.Styles.Add(surfaceStyle);
+                        surfaceStyle.Name = "MaterialStyle";
+                        surfaceStyle.Styles.Add(styleRendering);
 
                         var presentationStyle = IFCStore.Instances
                             .New<Xbim.Ifc4.PresentationAppearanceResource.IfcPresentationStyleAssignment>();
 
-                        presentationStyle.Styles.Add(styleElement);
+                        presentationStyle.Styles.Add(surfaceStyle);
 
                         var styledItem = IFCStore.Instances
                             .New<Xbim.Ifc4.PresentationAppearanceResource.IfcStyledItem>();
