@@ -163,19 +163,19 @@ namespace DWGExporter
                     Xbim.Ifc4.Kernel.IfcObjectDefinition parentZone = pathParts.Length > 1 ? zoneCache[parentFullPath] : ifcProject;
 
 
-                    Xbim.Ifc4.ProductExtension.IfcSpatialZone mtZone =
+                    Xbim.Ifc4.ProductExtension.IfcSpatialZone meshZone =
                         IFCStore.Instances.New<Xbim.Ifc4.ProductExtension.IfcSpatialZone>();
 
-                    mtZone.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
-                    mtZone.Name = meshName;
-                    mtZone.PredefinedType = Xbim.Ifc4.Interfaces.IfcSpatialZoneTypeEnum.USERDEFINED;
+                    meshZone.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
+                    meshZone.Name = meshName;
+                    meshZone.PredefinedType = Xbim.Ifc4.Interfaces.IfcSpatialZoneTypeEnum.USERDEFINED;
 
                     Xbim.Ifc4.Kernel.IfcRelAggregates parentRel =
                         IFCStore.Instances.New<Xbim.Ifc4.Kernel.IfcRelAggregates>();
 
                     parentRel.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                     parentRel.RelatingObject = parentZone;
-                    parentRel.RelatedObjects.Add(mtZone);
+                    parentRel.RelatedObjects.Add(meshZone);
 
                     Xbim.Ifc4.GeometricModelResource.IfcTriangulatedFaceSet faceSet =
                         IFCTriangulationBuilder.BuildIfcTriangulatedFaceSet(
@@ -242,7 +242,7 @@ namespace DWGExporter
                         IFCStore.Instances.New<Xbim.Ifc4.RepresentationResource.IfcProductDefinitionShape>();
 
                     prodShape.Representations.Add(shapeRep);
-                    mtZone.Representation = prodShape;
+                    meshZone.Representation = prodShape;
 
                     if (options.ExportProperties)
                     {
@@ -296,7 +296,7 @@ namespace DWGExporter
 
                             rel.GlobalId = Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                             rel.RelatingPropertyDefinition = pset;
-                            rel.RelatedObjects.Add(mtZone);
+                            rel.RelatedObjects.Add(meshZone);
                         }
                     }
                 }
