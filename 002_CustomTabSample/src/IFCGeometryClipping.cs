@@ -114,8 +114,8 @@ namespace CustomTabSample
             // 3) lokálny min
             // The box is now centred on the origin; moving it by half its size puts its minimum on
             // the origin, so extents (4,2,0) give the offset (2,1,0).
-            var localMin = 0.5 * extents;
-            MeshTransforms.PerVertexTransform(clipped, v => v + localMin);
+            var offset = 0.5 * extents;
+            MeshTransforms.PerVertexTransform(clipped, v => v + offset);
 
             var localBoxInfo = GetBoundingBox(clipped);
             logger?.Invoke($"      after shift(-localMin): TriCount={clipped.TriangleCount}, BBox=({localBoxInfo.Min}..{localBoxInfo.Max})");
@@ -151,8 +151,8 @@ namespace CustomTabSample
             var afterLocal = GetBoundingBox(clipped);
             logger?.Invoke($"      after local 6-plane => TriCount={clipped.TriangleCount}, BBox=({afterLocal.Min}..{afterLocal.Max})");
 
-            // 4) posunie sa späť o localMin
-            MeshTransforms.PerVertexTransform(clipped, v => v - localMin);
+            // 4) posunie sa späť o offset
+            MeshTransforms.PerVertexTransform(clipped, v => v - offset);
             var shiftBack = GetBoundingBox(clipped);
             logger?.Invoke($"      after shiftBack(+offset): TriCount={clipped.TriangleCount}, BBox=({shiftBack.Min}..{shiftBack.Max})");
 
