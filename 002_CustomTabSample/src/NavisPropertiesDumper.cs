@@ -81,11 +81,11 @@ namespace CustomTabSample
                 checkpoint?.Invoke();
 
                 if (!string.IsNullOrEmpty(candidate.CacheKey) &&
-                    _ancestorCategoryCache.TryGetValue(candidate.CacheKey, out Dictionary<string, string> categoryVal))
+                    _ancestorCategoryCache.TryGetValue(candidate.CacheKey, out Dictionary<string, string> cachedProps))
                 {
                     // The cached dictionary instance is shared between results, so a caller
                     // mutating it changes every later result for that ancestor.
-                    allPropsDict[candidate.TabName] = categoryVal;
+                    allPropsDict[candidate.TabName] = cachedProps;
                     continue;
                 }
 
@@ -93,7 +93,7 @@ namespace CustomTabSample
                 string tabName = candidate.TabName;
 
                 // Fill the dictionary for this category
-                var categoryVal2 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var categoryProps = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (DataProperty dataProp in cat.Properties)
                 {
@@ -113,15 +113,15 @@ namespace CustomTabSample
                     }
 
                     // Duplicate keys within a category are overwritten silently
-                    categoryVal2[key] = val;
+                    categoryProps[key] = val;
                 }
 
-                allPropsDict[tabName] = categoryVal2;
+                allPropsDict[tabName] = categoryProps;
 
                 if (!string.IsNullOrEmpty(candidate.CacheKey) &&
                     _ancestorCategoryCache.Count < MaxCachedAncestorCategories)
                 {
-                    _ancestorCategoryCache[candidate.CacheKey] = categoryVal2;
+                    _ancestorCategoryCache[candidate.CacheKey] = categoryProps;
                 }
             }
 
