@@ -1770,7 +1770,7 @@ namespace CustomTabSample
                 return;
             }
 
-            // ── Phase 1: Clip all geometry, collect clipped submeshes ──────────────
+            // ── Clip all geometry, collect clipped submeshes ──────────────
             var navisDumper = new NavisPropertiesDumper();
             var slicerToolOptions = ExportSettings.SingleElementOptions;
             var clippedSubmeshes = new List<SubmeshWithProperties>();
@@ -1805,7 +1805,7 @@ namespace CustomTabSample
             if (clippedSubmeshes.Count == 0)
             { MessageDialog.Show("No geometry left after clipping.", "Selection Export"); return; }
 
-            // ── Phase 2: Resolve selected outputs and optional filename ────────────
+            // ── Resolve selected outputs and optional filename ────────────
             bool expIfc = AppConfigManager.Config.ExportIfc;
             bool expNwc = AppConfigManager.Config.ExportNwc;
             bool expNwd = AppConfigManager.Config.ExportNwd;
@@ -1829,7 +1829,7 @@ namespace CustomTabSample
             // or not conversion succeeded.
             bool ifcWasTemporary = !expIfc;
 
-            // ── Phase 3: Write IFC ─────────────────────────────────────────────────
+            // ── Write IFC ─────────────────────────────────────────────────
             var translate = new g4.Vector3d(minX, minY, minZ);
             var span = new g4.Vector3d(maxX, maxY, maxZ);
             var exporter = new NavisToIFCExporter();
