@@ -613,7 +613,7 @@ namespace CustomTabSample
             int failCount = 0;
             int fragmentCount = 0;
             int meshesBuiltCount = 0;
-            int trianglesClipped = 0;
+            int rawTriangles = 0;
             int trianglesExported = 0;
             int fullyContainedCount = 0;
             int clippedItemCount = 0;
@@ -675,7 +675,7 @@ namespace CustomTabSample
                         if (pathMesh.TriangleCount > 0)
                         {
                             meshesBuiltCount++;
-                            trianglesClipped += pathMesh.TriangleCount;
+                            rawTriangles += pathMesh.TriangleCount;
                             MeshEditor.AppendMesh(itemMesh, pathMesh);
                         }
                     }
@@ -835,7 +835,7 @@ namespace CustomTabSample
             }
 
             TryLogLoad(
-                $"RunExportCommand: fragment count = {fragmentCount}; meshes built = {meshesBuiltCount}; raw triangles = {trianglesClipped}; clipped triangles = {trianglesExported}; COM extraction failures = {failCount}.");
+                $"RunExportCommand: fragment count = {fragmentCount}; meshes built = {meshesBuiltCount}; raw triangles = {rawTriangles}; clipped triangles = {trianglesExported}; COM extraction failures = {failCount}.");
             TryLogLoad($"RunExportCommand: streamed IFC item count = {exportedCount}.");
 
             TryLogLoad("RunExportCommand: clipping path used = MeshClipperManual.ClipMeshToAABB_Debug.");
