@@ -334,9 +334,9 @@ namespace CustomTabSample
                         File.Delete(nwcPath);
                         logProgress?.Invoke($"IfcBatchConverter: removed existing NWC before save => {nwcPath}");
                     }
-                    catch (Exception pre)
+                    catch (Exception preDeleteEx)
                     {
-                        logProgress?.Invoke($"IfcBatchConverter: failed to remove existing NWC before save => {nwcPath}. {pre.GetType().FullName}: {pre.Message}");
+                        logProgress?.Invoke($"IfcBatchConverter: failed to remove existing NWC before save => {nwcPath}. {preDeleteEx.GetType().FullName}: {preDeleteEx.Message}");
                     }
                 }
 
@@ -621,9 +621,9 @@ namespace CustomTabSample
                         File.Delete(nwdPath);
                         logProgress?.Invoke($"IfcBatchConverter: removed existing NWD before finalize => {nwdPath}");
                     }
-                    catch (Exception pre)
+                    catch (Exception preDeleteEx)
                     {
-                        logProgress?.Invoke($"IfcBatchConverter: failed to remove existing NWD before finalize: {pre.GetType().FullName}: {pre.Message}");
+                        logProgress?.Invoke($"IfcBatchConverter: failed to remove existing NWD before finalize: {preDeleteEx.GetType().FullName}: {preDeleteEx.Message}");
                     }
                 }
 
