@@ -1012,8 +1012,7 @@ namespace CustomTabSample
                 {
                     if (File.Exists(path))
                     {
-                        var info = new FileInfo(path);
-                        long size = info.Length;
+                        long size = new FileInfo(path).Length;
                         // Sizes below minBytes neither count nor reset the stability run, so
                         // lastSize keeps the last qualifying size.
                         if (size >= minBytes)
@@ -1239,8 +1238,7 @@ namespace CustomTabSample
                     return true;
                 }
 
-                bool identical = FilesAreByteIdentical(sourceNwcPath, producedNwdPath);
-                if (identical)
+                if (FilesAreByteIdentical(sourceNwcPath, producedNwdPath))
                 {
                     string message = "NWD output is byte-identical to source NWC; this indicates invalid NWD finalization.";
                     logProgress?.Invoke("IfcBatchConverter: " + message);
