@@ -423,10 +423,9 @@ namespace CustomTabSample
 
             if (result != WriteOk)
             {
-                string nativeError = NativeNwcRuntime.GetLastNativeMessages();
                 throw new InvalidOperationException(
                     string.Format(
-                        "Autodesk NWCreate failed to write the NWC model with status {0}. {1}", result, nativeError));
+                        "Autodesk NWCreate failed to write the NWC model with status {0}. {1}", result, NativeNwcRuntime.GetLastNativeMessages()));
             }
 
             // A file under 1024 bytes is treated as a failed write even when the returned status
