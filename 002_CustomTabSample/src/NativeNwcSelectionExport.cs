@@ -580,7 +580,7 @@ namespace CustomTabSample
             return true;
         }
 
-        private static void AddGeometryPlacementGroup(IntPtr itemGroup, NativeGeometryPlacement placement)
+        private static void AddGeometryPlacementGroup(IntPtr assemblyGroup, NativeGeometryPlacement placement)
         {
             IntPtr placementGroup = NativeNwcInterop.LiNwcGroupCreate();
             if (placementGroup == IntPtr.Zero) throw new InvalidOperationException("Autodesk NWCreate could not create a geometry instance group.");
@@ -600,7 +600,7 @@ namespace CustomTabSample
                 foreach (IntPtr geometryNode in placement.GeometryNodes)
                     NativeNwcInterop.LiNwcGroupAddNode(placementGroup, geometryNode);
 
-                NativeNwcInterop.LiNwcGroupAddNode(itemGroup, placementGroup);
+                NativeNwcInterop.LiNwcGroupAddNode(assemblyGroup, placementGroup);
             }
             finally
             {
