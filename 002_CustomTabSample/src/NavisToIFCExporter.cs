@@ -80,7 +80,7 @@ public class NavisToIFCExporter
                 _project.GlobalId = IfcGloballyUniqueId.ConvertToBase64(Guid.NewGuid());
                 _project.Name = Path.GetFileName(_ifcPath);
                 // Initialize sets up the project units and any default representation context that
-                // line 74 picks up.
+                // the lookup below picks up.
                 _project.Initialize(Xbim.Common.ProjectUnits.SIUnitsUK);
 
                 // The empty key stands for the project root. EnsureHierarchy starts every walk
