@@ -599,9 +599,9 @@ namespace DWGExporter
                     result.ExpandedDescendants++;
                     processedDescendants++;
                     var hasOwnedGeometry = HasOwnedGeometry(item);
-                    // Both branches make the same call. The result tells whether some geometry
-                    // exists at or below this item even when the item owns none itself.
-                    var firstGeometry = hasOwnedGeometry ? item.FindFirstGeometry() : item.FindFirstGeometry();
+                    // The result tells whether some geometry exists at or below this item even
+                    // when the item owns none itself.
+                    var firstGeometry = item.FindFirstGeometry();
                     if (!hasOwnedGeometry && firstGeometry is null)
                     {
                         continue;
